@@ -751,7 +751,7 @@ namespace ZenveRen
 
                 GameObject glowCopy = UnityEngine.Object.Instantiate(glow.gameObject, targetFrame, false);
                 glowCopy.name = "VeydrisPrimalDualSwordGlow";
-                DraumyxSwordVisual.CopySourceAnchorBetweenAttachFrames(sourceFrame, glow, targetFrame, targetFrame, glowCopy.transform, useFullWeaponFrame: true);
+                DraumyxSwordVisual.CopySourceAnchorBetweenAttachFrames(sourceFrame, glow, targetFrame, targetFrame, glowCopy.transform, matchAttachmentScale: true);
                 // The source's own active flag is kept, so an inactive source glow yields an
                 // inactive copy.
                 glowCopy.SetActive(glow.gameObject.activeSelf);
@@ -1113,7 +1113,7 @@ namespace ZenveRen
             Transform anchorTransform = anchor.transform;
             anchorTransform.SetParent(targetVfxFrame, false);
             DraumyxSwordVisual.CopySourceAnchorBetweenAttachFrames(sourceFrame, sourceBranch, targetFrameRoot,
-                targetVfxFrame, anchorTransform, useFullWeaponFrame: true);
+                targetVfxFrame, anchorTransform, matchAttachmentScale: true);
 
             int activated = 0;
             // Held daggers copy the whole effect branch; ground daggers copy only the Nature spore children.
