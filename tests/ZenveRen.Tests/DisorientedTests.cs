@@ -18,7 +18,7 @@ namespace ZenveRen.Tests
         public void DisorientedMakesACreatureFriendlyWeakAndStillUntilItEnds()
         {
             Host host = null;
-            string log = PlayWorld.ConsoleOutput(() =>
+            string log = Host.Logged(() =>
             {
                 host = new Host();
                 PlayWorld.WakeWithPoison();

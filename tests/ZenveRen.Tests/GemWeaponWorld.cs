@@ -1,10 +1,9 @@
 // Builds, from VanillaWorld's pieces, the prefabs the Draumyx, Veydris and Shadowsiphon
 // registrars read: Nord weapons and their Frostfire forms showing named albedos, the
 // BloodLightning Clouds, the Blood Swirls and Nature Spores sources; wakes ObjectDB over them
-// while the console is captured.
+// and returns what was logged.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using ZenveRen.Example;
@@ -104,23 +103,10 @@ namespace ZenveRen.Tests
                 VanillaWorld.Effect<SE_Poison>("Poison", "Poisoned"),
                 VanillaWorld.Effect<StatusEffect>("CampFire", "Warm")
             };
-            return Logged(() => VanillaWorld.Wake(items, effects), out objectDb);
-        }
-
-        internal static string Logged<T>(Func<T> action, out T result)
-        {
-            TextWriter console = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try
-            {
-                result = action();
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            return log.ToString();
+            ObjectDB woken = null;
+            string log = Host.Logged(() => woken = VanillaWorld.Wake(items, effects));
+            objectDb = woken;
+            return log;
         }
 
         /// <summary>A recipe's requirements as "item amount+perLevel".</summary>

@@ -1,9 +1,6 @@
 // Builds the vanilla prefabs the gem variant jobs read (gold weapons, their Frostfire and
-// BloodLightning forms, the recipe items and the Black Forge), wakes ObjectDB over them and
-// captures the console the mod logs to.
-using System;
+// BloodLightning forms, the recipe items and the Black Forge) and wakes ObjectDB over them.
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using ZenveRen.Example;
@@ -53,17 +50,6 @@ namespace ZenveRen.Tests
 
         internal static ObjectDB Wake(params GameObject[] weapons) =>
             VanillaWorld.Wake(RecipeItems().Concat(weapons), new StatusEffect[0]);
-
-        /// <summary>Runs the action and returns what it wrote to the console.</summary>
-        internal static string Console(Action action)
-        {
-            TextWriter original = System.Console.Out;
-            var captured = new StringWriter();
-            System.Console.SetOut(captured);
-            try { action(); }
-            finally { System.Console.SetOut(original); }
-            return captured.ToString();
-        }
 
         internal static ItemDrop Registered(ObjectDB objectDb, string name) =>
             objectDb.m_items.FirstOrDefault(item => item.name == name)?.GetComponent<ItemDrop>();

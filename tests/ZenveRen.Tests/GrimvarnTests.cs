@@ -38,7 +38,7 @@ namespace ZenveRen.Tests
             using var host = new Host();
             GameObject taken = VanillaWorld.Item("SpearGold_Grimvarn", "Another mod's spear");
             ObjectDB objectDb = null;
-            string log = GemWorld.Console(() => objectDb = GemWorld.Wake(
+            string log = Host.Logged(() => objectDb = GemWorld.Wake(
                 GemWorld.Nord("KnifeGold"), VanillaWorld.FrostfireWeapon("KnifeGold_FrostFire", "Frostfire Dagger", 90f, 18f), VanillaWorld.Item("KnifeGold_BloodLightning", "Thunderblood Dagger"),
                 GemWorld.Nord("MaceGold"), VanillaWorld.Item("MaceGold_FrostFire", "Frostfire Mace"), GemWorld.BloodLightning("MaceGold_BloodLightning"),
                 GemWorld.Nord("SpearGold"), VanillaWorld.FrostfireWeapon("SpearGold_FrostFire", "Frostfire Spear", 90f, 18f), GemWorld.BloodLightning("SpearGold_BloodLightning"), taken));
@@ -61,7 +61,7 @@ namespace ZenveRen.Tests
             GemWorld.Fire(frostfire, "attach/default/Burny vfx/flames");
             GemWorld.Fire(frostfire, "attach/default/Burny vfx/flare");
             ObjectDB objectDb = null;
-            string log = GemWorld.Console(() => objectDb = GemWorld.Wake(GemWorld.Nord("SwordGold"), frostfire, GemWorld.BloodLightning("SwordGold_BloodLightning"),
+            string log = Host.Logged(() => objectDb = GemWorld.Wake(GemWorld.Nord("SwordGold"), frostfire, GemWorld.BloodLightning("SwordGold_BloodLightning"),
                 GemWorld.Nord("AxeGold"), VanillaWorld.FrostfireWeapon("AxeGold_FrostFire", "Frostfire Axe", 100f, 18f)));
 
             ItemDrop sword = GemWorld.Registered(objectDb, "SwordGold_Grimvarn");

@@ -45,6 +45,23 @@ namespace ZenveRen.Tests
             Time.time = 0f;
         }
 
+        /// <summary>Runs the action and returns what it wrote to the console (the mod's log).</summary>
+        internal static string Logged(Action action)
+        {
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return log.ToString();
+        }
+
         /// <summary>Every section's key = value pairs of the written config file.</summary>
         internal static Dictionary<string, Dictionary<string, string>> ReadConfig()
         {

@@ -1,8 +1,6 @@
 // Play-time pieces for the Disoriented and siphon tests: a world whose Poison has effects, the
 // network object, creatures and players built as spawned prefabs are (components added while
 // inactive, then woken).
-using System;
-using System.IO;
 using UnityEngine;
 using ZenveRen.Example;
 
@@ -58,23 +56,6 @@ namespace ZenveRen.Tests
             go.SetActive(true);
             if (local) player.SetLocalPlayer();
             return player;
-        }
-
-        /// <summary>Runs the action and returns what it wrote to the console.</summary>
-        internal static string ConsoleOutput(Action action)
-        {
-            TextWriter previous = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Console.SetOut(previous);
-            }
-            return log.ToString();
         }
     }
 }

@@ -91,31 +91,22 @@ namespace ZenveRen.Tests
         [Fact]
         public void GemBonusesRebuildFromTheBaseWeaponOnEveryPass()
         {
-            var log = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(log);
-            try
+            using (new Host(path => File.WriteAllText(path, "[02 - Frost Weapons (Grimvarn) - Damage]\nFrost Damage Bonus = 12\n")))
             {
-                using (new Host(path => File.WriteAllText(path, "[02 - Frost Weapons (Grimvarn) - Damage]\nFrost Damage Bonus = 12\n")))
+                GameObject iron = VanillaWorld.Item("SwordIron", "Iron Sword", 80f);
+                iron.GetComponent<ItemDrop>().m_itemData.m_shared.m_damages = new HitData.DamageTypes { m_fire = 2f, m_frost = 3f, m_poison = 4f, m_spirit = 5f };
+                string[] suffixes = { "_Solryth", "_Grimvarn", "_Draumyx", "_Veydris" };
+                List<GameObject> items = suffixes.Select(s => VanillaWorld.Item("SwordIron" + s, "Gem Sword")).Append(iron).ToList();
+                for (int pass = 0; pass < 2; pass++)
                 {
-                    GameObject iron = VanillaWorld.Item("SwordIron", "Iron Sword", 80f);
-                    iron.GetComponent<ItemDrop>().m_itemData.m_shared.m_damages = new HitData.DamageTypes { m_fire = 2f, m_frost = 3f, m_poison = 4f, m_spirit = 5f };
-                    string[] suffixes = { "_Solryth", "_Grimvarn", "_Draumyx", "_Veydris" };
-                    List<GameObject> items = suffixes.Select(s => VanillaWorld.Item("SwordIron" + s, "Gem Sword")).Append(iron).ToList();
-                    for (int pass = 0; pass < 2; pass++)
-                    {
-                        ObjectDB db = VanillaWorld.Wake(items, new StatusEffect[0]);
-                        HitData.DamageTypes[] damages = suffixes.Select(s => Shared(db, "SwordIron" + s).m_damages).ToArray();
-                        Assert.Equal((32f, 15f, 34f, 35f), (damages[0].m_fire, damages[1].m_frost, damages[2].m_poison, damages[3].m_spirit));
-                    }
-                    Assert.Equal(0, items[0].GetComponent<ItemDrop>().m_itemData.m_shared.m_hitVariant);
+                    ObjectDB db = null;
+                    string log = Host.Logged(() => db = VanillaWorld.Wake(items, new StatusEffect[0]));
+                    HitData.DamageTypes[] damages = suffixes.Select(s => Shared(db, "SwordIron" + s).m_damages).ToArray();
+                    Assert.Equal((32f, 15f, 34f, 35f), (damages[0].m_fire, damages[1].m_frost, damages[2].m_poison, damages[3].m_spirit));
+                    Assert.Contains("Could not copy Dyrnwyn's Burning VFX variant: SwordDyrnwyn is unavailable.", log);
                 }
+                Assert.Equal(0, items[0].GetComponent<ItemDrop>().m_itemData.m_shared.m_hitVariant);
             }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            Assert.Contains("Could not copy Dyrnwyn's Burning VFX variant: SwordDyrnwyn is unavailable.", log.ToString());
         }
 
         [Fact]

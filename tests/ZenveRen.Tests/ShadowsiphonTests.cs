@@ -82,7 +82,8 @@ namespace ZenveRen.Tests
                 (false, FallbackTinted, "with the fallback purple-black hue; AncientGemstoneBlack icon pixels were unavailable")
             })
             {
-                string log = Logged(() => ShadowsiphonEssenceIcon.CreatePurpleBlackCopies(new[] { source }, new[] { GemIcon(coloured) }, logger), out Sprite[] icons);
+                Sprite[] icons = null;
+                string log = Host.Logged(() => icons = ShadowsiphonEssenceIcon.CreatePurpleBlackCopies(new[] { source }, new[] { GemIcon(coloured) }, logger));
                 Assert.Equal(new[] { tinted, tinted, tinted, new Color32(200, 170, 60, 0) }, icons[0].texture.GetPixels32());
                 Assert.Equal((new Rect(0, 0, 2, 2), new Vector2(1f, 1f), 50f), (icons[0].rect, icons[0].pivot, icons[0].pixelsPerUnit));
                 Assert.Contains(line, log);

@@ -51,7 +51,7 @@ namespace ZenveRen.Tests
                 GemWorld.Nord("KnifeGold"), VanillaWorld.FrostfireWeapon("KnifeGold_FrostFire", "Frostfire Dagger", 90f, 18f)
             };
             ObjectDB objectDb = null;
-            string log = GemWorld.Console(() => objectDb = GemWorld.Wake(weapons));
+            string log = Host.Logged(() => objectDb = GemWorld.Wake(weapons));
 
             Assert.Contains("Skipping Solryth item AxeGold_Solryth: base or Frostfire source is unavailable.", log);
             Assert.Contains("Skipping MaceGold_Solryth: variant item or matching warm fire VFX could not be prepared.", log);
@@ -62,7 +62,7 @@ namespace ZenveRen.Tests
 
             // A second world load raises the events again: the variants already made are put in
             // once more, and none is built anew.
-            log = GemWorld.Console(() => objectDb = VanillaWorld.Wake(weapons, new StatusEffect[0]));
+            log = Host.Logged(() => objectDb = VanillaWorld.Wake(weapons, new StatusEffect[0]));
             Assert.DoesNotContain("Registered KnifeGold_Solryth", log);
             Assert.Equal(new[] { "SpearGold_Solryth", "KnifeGold_Solryth" }, objectDb.m_items.Select(item => item.name).Where(name => name.EndsWith("_Solryth")));
         }
