@@ -1,6 +1,7 @@
 // Play-time pieces for the Disoriented and siphon tests: a world whose Poison has effects, the
 // network object, creatures and players built as spawned prefabs are (components added while
 // inactive, then woken).
+using System;
 using UnityEngine;
 using ZenveRen.Example;
 
