@@ -32,7 +32,7 @@ namespace ZenveRen.Tests
                     Assert.Equal((nordSlash, poison, spirit), (shared.m_damages.m_slash, shared.m_damages.m_poison, shared.m_damages.m_spirit));
                     Recipe recipe = db.m_recipes.Single(r => r.m_item.gameObject == prefab);
                     Assert.Equal(("$piece_blackforge", 4), (recipe.m_craftingStation.m_name, recipe.m_minStationLevel));
-                    Assert.Equal(new[] { "Gold 10+10", weapon + " 1+0", gemItem + " 1+1", "Upgrader7Weapon 1+0" }, Needs(recipe));
+                    Assert.Equal(new[] { "Gold 10/10", weapon + " 1/0", gemItem + " 1/1", "Upgrader7Weapon 1/0*" }, GemWorld.Resources(recipe));
                 }
             }
 
@@ -98,7 +98,7 @@ namespace ZenveRen.Tests
         public void MissingSourcesWarnOrSkipAndDuplicatesAreLeftAlone()
         {
             using var host = new Host();
-            var items = Materials();
+            var items = GemWorld.RecipeItems();
             GameObject other = VanillaWorld.Item("MaceGold_Draumyx", "Other Mace");
             items.AddRange(new[]
             {

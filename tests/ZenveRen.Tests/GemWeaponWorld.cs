@@ -58,24 +58,13 @@ namespace ZenveRen.Tests
             return item;
         }
 
-        /// <summary>Gold, the upgrade item and the gems every gem recipe names.</summary>
-        internal static List<GameObject> Materials() => new List<GameObject>
-        {
-            VanillaWorld.Item("Gold", "Gold"),
-            VanillaWorld.Item("Upgrader7Weapon", "Weapon Upgrader"),
-            VanillaWorld.Item("AncientGemstoneOrange", "Orange Gemstone"),
-            VanillaWorld.Item("AncientGemstoneGreen", "Green Gemstone"),
-            VanillaWorld.Item("AncientGemstoneBlack", "Black Gemstone"),
-            VanillaWorld.Item("AncientGemstonePurple", "Purple Gemstone")
-        };
-
         /// <summary>The Nord sword and axe, their Frostfire and BloodLightning forms and the Blood
         /// and Nature sources their Draumyx and Veydris steps name.</summary>
         internal static List<GameObject> SwordAndAxe()
         {
             GameObject nature = Effects("SwordNiedhoggNature", "attach/default/glow/Spores", "attach/default/glow/Spores_World");
             VanillaWorld.Child(nature.transform, "attach/default/glow/Point light").gameObject.AddComponent<Light>();
-            List<GameObject> items = Materials();
+            List<GameObject> items = GemWorld.RecipeItems();
             items.AddRange(new[]
             {
                 Nord("SwordGold", "Nord Sword", 120f, "nordsword_d"),
@@ -92,11 +81,10 @@ namespace ZenveRen.Tests
             return items;
         }
 
-        /// <summary>Wakes ObjectDB over the items with the Black Forge and the example's effects,
-        /// returning what was logged meanwhile.</summary>
+        /// <summary>Wakes ObjectDB over the items with the example's effects, returning what was
+        /// logged meanwhile.</summary>
         internal static string Wake(IEnumerable<GameObject> items, out ObjectDB objectDb)
         {
-            new GameObject("blackforge").AddComponent<CraftingStation>().m_name = "$piece_blackforge";
             var effects = new StatusEffect[]
             {
                 VanillaWorld.Effect<StatusEffect>("Cold", "Cold"),
@@ -108,9 +96,5 @@ namespace ZenveRen.Tests
             objectDb = woken;
             return log;
         }
-
-        /// <summary>A recipe's requirements as "item amount+perLevel".</summary>
-        internal static string[] Needs(Recipe recipe) =>
-            recipe.m_resources.Select(r => $"{r.m_resItem?.name} {r.m_amount}+{r.m_amountPerLevel}").ToArray();
     }
 }

@@ -13,7 +13,7 @@ namespace ZenveRen.Tests
         internal static List<GameObject> RecipeItems()
         {
             new GameObject("blackforge").AddComponent<CraftingStation>().m_name = "$piece_blackforge";
-            return new[] { "Gold", "AncientGemstoneOrange", "AncientGemstoneGreen", "Upgrader7Weapon" }
+            return new[] { "Gold", "AncientGemstoneOrange", "AncientGemstoneGreen", "AncientGemstoneBlack", "AncientGemstonePurple", "Upgrader7Weapon" }
                 .Select(name => VanillaWorld.Item(name, name)).ToList();
         }
 

@@ -60,7 +60,7 @@ namespace ZenveRen.Tests
                 Assert.Equal("Shadowsiphon " + label, shared.m_name);
                 Recipe recipe = db.m_recipes.Single(r => r.m_item.gameObject == prefab);
                 Assert.Equal(("$piece_blackforge", 4), (recipe.m_craftingStation.m_name, recipe.m_minStationLevel));
-                Assert.Equal(new[] { "Gold 20+10", weapon + " 1+0", "OrbShadowSiphon 1+1", "Upgrader7Weapon 1+0" }, Needs(recipe));
+                Assert.Equal(new[] { "Gold 20/10", weapon + " 1/0", "OrbShadowSiphon 1/1", "Upgrader7Weapon 1/0*" }, GemWorld.Resources(recipe));
                 Assert.Equal((slash, pierce, 48f, 22f), (shared.m_damages.m_slash, shared.m_damages.m_pierce, shared.m_damages.m_poison, shared.m_damages.m_spirit));
                 Assert.Equal((6f, 3f, 3f), (shared.m_damagesPerLevel.m_slash, shared.m_damagesPerLevel.m_poison, shared.m_damagesPerLevel.m_spirit));
                 Assert.Equal((0.001f, 0.001f), (shared.m_attack.m_damageMultiplierPerMissingHP, shared.m_secondaryAttack.m_damageMultiplierPerMissingHP));
@@ -96,7 +96,7 @@ namespace ZenveRen.Tests
             foreach ((bool orb, bool warrior, bool characterDrop) in new[] { (false, true, true), (true, false, true), (true, true, false) })
             {
                 using var host = new Host();
-                var items = Materials();
+                var items = GemWorld.RecipeItems();
                 if (orb) items.Add(VanillaWorld.Item("OrbFrostFire", "Frostfire Essence"));
                 GameObject fallen = warrior ? new GameObject("FallenWarrior") : null;
                 CharacterDrop drops = characterDrop ? fallen?.AddComponent<CharacterDrop>() : null;
