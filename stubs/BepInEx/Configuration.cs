@@ -103,7 +103,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public IEnumerable<ConfigDefinition> Keys => m_entries.Keys.ToList();
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -140,10 +139,6 @@ namespace BepInEx.Configuration
         }
 
         public bool Remove(ConfigDefinition key) => m_entries.Remove(key);
-
-        public bool ContainsKey(ConfigDefinition key) => m_entries.ContainsKey(key);
-
-        public ConfigEntryBase this[ConfigDefinition key] => m_entries[key];
 
         internal void OnSettingChanged()
         {

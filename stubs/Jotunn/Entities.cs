@@ -103,10 +103,10 @@ namespace Jotunn.Entities
         {
         }
 
+        /// <summary>Wraps a prefab; the stand-in makes no mock references, so fixReference has none to fix.</summary>
         public CustomItem(GameObject itemPrefab, bool fixReference, ItemConfig itemConfig)
         {
             ItemPrefab = itemPrefab;
-            FixReference = fixReference;
             ItemDrop = itemPrefab == null ? null : itemPrefab.GetComponent<ItemDrop>();
             if (ItemDrop == null || itemConfig == null) return;
             itemConfig.Apply(ItemDrop);
@@ -117,7 +117,6 @@ namespace Jotunn.Entities
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
         public CustomRecipe Recipe { get; set; }
-        public bool FixReference { get; set; }
 
         public static bool IsCustomItem(string prefabName) => ItemManager.Instance.GetItem(prefabName) != null;
     }

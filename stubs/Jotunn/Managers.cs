@@ -125,8 +125,6 @@ namespace Jotunn.Managers
 
     public class ConfigurationSynchronizationEventArgs : EventArgs
     {
-        public bool InitialSynchronization { get; set; }
-        public HashSet<string> UpdatedPluginGUIDs { get; set; } = new HashSet<string>();
     }
 
     /// <summary>Keeps the synced (admin-only) entries and applies values that a server sends.</summary>
@@ -151,16 +149,14 @@ namespace Jotunn.Managers
         /// this client, then raises OnConfigurationSynchronized. Values for entries that are not
         /// synced are ignored, as the server has no say over them.
         /// </summary>
-        public void ApplyServerConfiguration(string pluginGuid, IEnumerable<KeyValuePair<ConfigDefinition, string>> values, bool initial)
+        public void ApplyServerConfiguration(IEnumerable<KeyValuePair<ConfigDefinition, string>> values)
         {
             foreach (KeyValuePair<ConfigDefinition, string> value in values)
             {
                 ConfigEntryBase entry = m_synced.FirstOrDefault(e => e.Definition.Equals(value.Key));
                 entry?.SetSerializedValue(value.Value);
             }
-            var args = new ConfigurationSynchronizationEventArgs { InitialSynchronization = initial };
-            args.UpdatedPluginGUIDs.Add(pluginGuid);
-            OnConfigurationSynchronized?.Invoke(this, args);
+            OnConfigurationSynchronized?.Invoke(this, new ConfigurationSynchronizationEventArgs());
         }
     }
 }

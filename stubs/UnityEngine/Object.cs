@@ -10,8 +10,6 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
-
     public class Object
     {
         private static int s_nextId;
@@ -35,7 +33,6 @@ namespace UnityEngine
                 else m_name = value ?? "";
             }
         }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_instanceId;
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override int GetHashCode() => m_instanceId;
@@ -55,8 +52,6 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => DestroyImmediate(obj);
 
-        public static void Destroy(Object obj, float delay) => DestroyImmediate(obj);
-
         public static void DestroyImmediate(Object obj)
         {
             if (!IsAlive(obj)) return;
@@ -68,11 +63,6 @@ namespace UnityEngine
             m_destroyed = true;
             Live.Remove(this);
         }
-
-        public static void DontDestroyOnLoad(Object obj) { }
-
-        public static T[] FindObjectsOfType<T>() where T : Object =>
-            Live.OfType<T>().Where(o => !(o is Component c) || c.gameObject.activeInHierarchy).ToArray();
 
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false);
 
@@ -209,8 +199,6 @@ namespace UnityEngine
     {
         internal List<Component> m_components = new List<Component>();
         private bool m_activeSelf = true;
-        public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
 
@@ -268,11 +256,6 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
 
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-
-        public static GameObject Find(string name) =>
-            Live.OfType<GameObject>().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
-
         internal override void OnDestroyObject()
         {
             if (transform.m_parent != null) transform.m_parent.m_children.Remove(transform);
@@ -288,7 +271,6 @@ namespace UnityEngine
 
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
-        public string tag => m_gameObject.tag;
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
@@ -303,16 +285,6 @@ namespace UnityEngine
                 .Where(t => includeInactive || t.gameObject.activeInHierarchy)
                 .SelectMany(t => t.gameObject.m_components.Where(c => c is T && c).Cast<T>())
                 .ToArray();
-
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                T c = t.gameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
-        }
 
         internal void DestroyComponent()
         {
@@ -343,8 +315,6 @@ namespace UnityEngine
                 if (value && gameObject.activeInHierarchy) (this as MonoBehaviour)?.CallMessage("OnEnable");
             }
         }
-
-        public bool isActiveAndEnabled => m_enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour

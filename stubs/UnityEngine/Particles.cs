@@ -15,7 +15,6 @@ namespace UnityEngine
     public enum ParticleSystemCustomData { Custom1, Custom2 }
     public enum ParticleSystemCustomDataMode { Disabled, Vector, Color }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum GradientMode { Blend, Fixed }
 
     [Serializable]
     public struct GradientColorKey
@@ -38,7 +37,6 @@ namespace UnityEngine
     {
         private GradientColorKey[] m_colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         private GradientAlphaKey[] m_alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-        public GradientMode mode;
 
         public GradientColorKey[] colorKeys { get => (GradientColorKey[])m_colorKeys.Clone(); set => m_colorKeys = (GradientColorKey[])value.Clone(); }
         public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])m_alphaKeys.Clone(); set => m_alphaKeys = (GradientAlphaKey[])value.Clone(); }
@@ -47,42 +45,6 @@ namespace UnityEngine
         {
             this.colorKeys = colorKeys;
             this.alphaKeys = alphaKeys;
-        }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Sample(m_colorKeys, k => k.time, k => k.color, time, Color.Lerp);
-            c.a = Sample(m_alphaKeys, k => k.time, k => k.alpha, time, Mathf.Lerp);
-            return c;
-        }
-
-        private T Sample<TKey, T>(TKey[] keys, Func<TKey, float> timeOf, Func<TKey, T> valueOf, float time, Func<T, T, float, T> lerp)
-        {
-            if (keys.Length == 0) return default;
-            if (time <= timeOf(keys[0])) return valueOf(keys[0]);
-            for (int i = 1; i < keys.Length; i++)
-            {
-                if (time > timeOf(keys[i])) continue;
-                if (mode == GradientMode.Fixed) return valueOf(keys[i]);
-                float span = timeOf(keys[i]) - timeOf(keys[i - 1]);
-                return lerp(valueOf(keys[i - 1]), valueOf(keys[i]), span <= 0 ? 1f : (time - timeOf(keys[i - 1])) / span);
-            }
-            return valueOf(keys[keys.Length - 1]);
-        }
-    }
-
-    [Serializable]
-    public class AnimationCurve
-    {
-        public float[] times = { 0f, 1f };
-        public float[] values = { 1f, 1f };
-
-        public float Evaluate(float time)
-        {
-            if (time <= times[0]) return values[0];
-            for (int i = 1; i < times.Length; i++)
-                if (time <= times[i]) return Mathf.Lerp(values[i - 1], values[i], (time - times[i - 1]) / (times[i] - times[i - 1]));
-            return values[values.Length - 1];
         }
     }
 
@@ -93,14 +55,11 @@ namespace UnityEngine
         {
             public ParticleSystemCurveMode mode;
             public float constantMin, constantMax, curveMultiplier;
-            public AnimationCurve curveMin, curveMax;
 
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; curveMultiplier = 1f; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; curveMultiplier = 1f; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; }
 
             public float constant { get => constantMax; set => constantMax = value; }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
 
             /// <summary>What Unity's *Multiplier properties read and write: the constant in the
@@ -119,13 +78,6 @@ namespace UnityEngine
                     else curveMultiplier = value;
                 }
             }
-
-            public float Evaluate(float time) => mode switch
-            {
-                ParticleSystemCurveMode.Constant => constantMax,
-                ParticleSystemCurveMode.TwoConstants => (constantMin + constantMax) * 0.5f,
-                _ => (curveMax?.Evaluate(time) ?? 0f) * curveMultiplier,
-            };
         }
 
         [Serializable]
@@ -199,9 +151,7 @@ namespace UnityEngine
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
 
         public bool isPlaying => m_playing;
-        public bool isStopped => !m_playing && m_particles.Count == 0;
         public bool isEmitting => m_playing && m_settings.emissionEnabled;
-        public int particleCount => m_particles.Count;
 
         public void Play() => Play(true);
 
@@ -220,15 +170,6 @@ namespace UnityEngine
         public void Clear() => Clear(true);
 
         public void Clear(bool withChildren) => ForEach(withChildren, ps => ps.m_particles.Clear());
-
-        public void Emit(int count)
-        {
-            for (int i = 0; i < count && m_particles.Count < m_settings.maxParticles; i++)
-            {
-                float life = m_settings.startLifetime.Evaluate(0f);
-                m_particles.Add(new Particle { position = transform.position, startLifetime = life, remainingLifetime = life, startSize = m_settings.startSize.Evaluate(0f), startColor = m_settings.startColor.color });
-            }
-        }
 
         public int GetParticles(Particle[] particles)
         {
@@ -318,7 +259,6 @@ namespace UnityEngine
             internal CustomDataModule(ParticleSystem ps) { s = ps.m_settings; }
             public bool enabled { get => s.customDataEnabled; set => s.customDataEnabled = value; }
             public ParticleSystemCustomDataMode GetMode(ParticleSystemCustomData stream) => s.customDataModes[(int)stream];
-            public void SetMode(ParticleSystemCustomData stream, ParticleSystemCustomDataMode mode) => s.customDataModes[(int)stream] = mode;
             public MinMaxGradient GetColor(ParticleSystemCustomData stream) => s.customDataColors[(int)stream];
             public void SetColor(ParticleSystemCustomData stream, MinMaxGradient gradient) => s.customDataColors[(int)stream] = gradient;
         }

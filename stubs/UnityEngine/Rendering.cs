@@ -32,9 +32,6 @@ namespace UnityEngine
     public sealed class Shader : Object
     {
         public Shader(string name) { this.name = name; }
-
-        /// <summary>Finds a loaded shader by name, as Unity does for shaders in the build.</summary>
-        public static Shader Find(string name) => Resources.FindObjectsOfTypeAll<Shader>().FirstOrDefault(s => s.name == name);
     }
 
     public class Material : Object
@@ -42,7 +39,6 @@ namespace UnityEngine
         private Shader m_shader;
         private Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
         private Dictionary<string, Texture> m_textures = new Dictionary<string, Texture>();
-        private Dictionary<string, float> m_floats = new Dictionary<string, float>();
         private HashSet<string> m_properties = new HashSet<string>();
 
         public Material(Shader shader)
@@ -57,13 +53,10 @@ namespace UnityEngine
             name = source.name;
             m_colors = new Dictionary<string, Color>(source.m_colors);
             m_textures = new Dictionary<string, Texture>(source.m_textures);
-            m_floats = new Dictionary<string, float>(source.m_floats);
             m_properties = new HashSet<string>(source.m_properties);
-            renderQueue = source.renderQueue;
         }
 
         public Shader shader { get => m_shader; set => m_shader = value; }
-        public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
@@ -71,7 +64,6 @@ namespace UnityEngine
         public bool HasProperty(string property) => m_properties.Contains(property);
         public Color GetColor(string property) => m_colors.TryGetValue(property, out Color c) ? c : default;
         public Texture GetTexture(string property) => m_textures.TryGetValue(property, out Texture t) ? t : null;
-        public float GetFloat(string property) => m_floats.TryGetValue(property, out float f) ? f : 0f;
 
         public void SetColor(string property, Color value)
         {
@@ -85,11 +77,6 @@ namespace UnityEngine
             m_textures[property] = value;
         }
 
-        public void SetFloat(string property, float value)
-        {
-            m_properties.Add(property);
-            m_floats[property] = value;
-        }
     }
 
     public class Texture : Object
@@ -137,10 +124,6 @@ namespace UnityEngine
             if (!m_readable) throw new UnityException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts.");
             return (Color32[])m_pixels.Clone();
         }
-
-        public Color[] GetPixels() => GetPixels32().Select(c => (Color)c).ToArray();
-
-        public Color GetPixel(int x, int y) => GetPixels32()[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
 
         public void SetPixels32(Color32[] colors)
         {
@@ -246,7 +229,6 @@ namespace UnityEngine
 
     public sealed class Mesh : Object
     {
-        public Bounds bounds;
     }
 
     public sealed class MeshFilter : Component
@@ -284,33 +266,22 @@ namespace UnityEngine
         }
 
         public Material material { get => materials.FirstOrDefault(); set => materials = new[] { value }; }
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
     public sealed class MeshRenderer : Renderer
     {
-        public override Bounds bounds
-        {
-            get
-            {
-                Mesh mesh = GetComponent<MeshFilter>()?.sharedMesh;
-                return new Bounds(transform.position + (mesh?.bounds.center ?? Vector3.zero), Vector3.Scale(mesh?.bounds.size ?? Vector3.zero, transform.lossyScale));
-            }
-        }
     }
 
     public sealed class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
         public Bounds localBounds { get; set; }
-        public Transform rootBone { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
     }
 
     public sealed class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode { get; set; }
-        public Material trailMaterial { get; set; }
     }
 
     public sealed class Light : Behaviour

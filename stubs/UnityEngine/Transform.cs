@@ -28,7 +28,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value; }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -43,10 +42,6 @@ namespace UnityEngine
         }
 
         public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
 
@@ -76,16 +71,6 @@ namespace UnityEngine
 
         public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
 
-        public void SetSiblingIndex(int index)
-        {
-            if (m_parent == null) return;
-            m_parent.m_children.Remove(this);
-            m_parent.m_children.Insert(Math.Max(0, Math.Min(index, m_parent.m_children.Count)), this);
-        }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
         /// <summary>Finds a descendant by a slash-separated path of child names.</summary>
         public Transform Find(string path)
         {
@@ -98,18 +83,11 @@ namespace UnityEngine
             return current;
         }
 
-        public Transform FindChild(string path) => Find(path);
-
         public bool IsChildOf(Transform other)
         {
             for (Transform t = this; t != null; t = t.m_parent)
                 if (t == other) return true;
             return false;
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform child in m_children.ToList()) child.SetParent(null);
         }
 
         internal IEnumerable<Transform> SelfAndDescendants()

@@ -12,7 +12,6 @@ public class Character : MonoBehaviour
     private static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
-    public bool m_boss;
     public float m_health = 10f;
     [NonSerialized] private float m_currentHealth;
     [NonSerialized] private bool m_dead;
@@ -33,7 +32,6 @@ public class Character : MonoBehaviour
     public Faction GetFaction() => m_faction;
 
     public virtual bool IsPlayer() => false;
-    public bool IsBoss() => m_boss;
     public bool IsDead() => m_dead;
     public SEMan GetSEMan() => m_seman;
     public float GetHealth() => m_currentHealth;
@@ -60,11 +58,6 @@ public class Humanoid : Character
     [NonSerialized] protected ItemDrop.ItemData m_rightItem;
 
     public void EquipItem(ItemDrop.ItemData item) => m_rightItem = item;
-    public void UnequipItem(ItemDrop.ItemData item)
-    {
-        if (m_rightItem == item) m_rightItem = null;
-    }
-
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
 }
 
@@ -151,7 +144,6 @@ public class SEMan
 
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.FirstOrDefault(se => se.NameHash() == nameHash);
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects.ToList();
 
     /// <summary>Advances every effect; those past their time are stopped and removed.</summary>
     public void Update(float dt)
@@ -200,7 +192,6 @@ public class StatusEffect : ScriptableObject
     public virtual void ResetTime() => m_time = 0f;
     public virtual void UpdateStatusEffect(float dt) => m_time += dt;
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
-    public float GetRemaningTime() => m_ttl - m_time;
 
     /// <summary>The base effect leaves attacks as they are.</summary>
     public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData)

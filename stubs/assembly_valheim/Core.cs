@@ -46,12 +46,7 @@ public class ObjectDB : MonoBehaviour
 
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(item => item != null && item.name == name);
 
-    public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(item => item != null && item.name.GetStableHashCode() == hash);
-
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(se => se != null && se.NameHash() == nameHash);
-
-    public Recipe GetRecipe(ItemDrop.ItemData item) =>
-        m_recipes.FirstOrDefault(recipe => recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public class ZNet : MonoBehaviour
@@ -82,19 +77,14 @@ public class ZDO
 
     public bool IsOwner() => m_owner == s_localSessionId;
     public void SetOwner(long uid) => m_owner = uid;
-    public long GetOwner() => m_owner;
 
     public void Set(int hash, float value) => m_values[hash] = value;
-    public void Set(int hash, int value) => m_values[hash] = value;
     public void Set(int hash, long value) => m_values[hash] = value;
     public void Set(int hash, bool value) => m_values[hash] = value ? 1 : 0;
     public void Set(int hash, string value) => m_values[hash] = value;
     public void Set(int hash, Vector3 value) => m_values[hash] = value;
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_values.TryGetValue(hash, out object v) && v is float f ? f : defaultValue;
-    public int GetInt(int hash, int defaultValue = 0) => m_values.TryGetValue(hash, out object v) && v is int i ? i : defaultValue;
     public long GetLong(int hash, long defaultValue = 0L) => m_values.TryGetValue(hash, out object v) && v is long l ? l : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_values.TryGetValue(hash, out object v) && v is int i ? i != 0 : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_values.TryGetValue(hash, out object v) && v is string s ? s : defaultValue;
@@ -106,7 +96,6 @@ public static class ZDOVars
     public static readonly int s_patrol = "patrol".GetStableHashCode();
     public static readonly int s_patrolPoint = "patrolPoint".GetStableHashCode();
     public static readonly int s_follow = "follow".GetStableHashCode();
-    public static readonly int s_health = "health".GetStableHashCode();
 }
 
 public class ZNetView : MonoBehaviour
@@ -143,9 +132,6 @@ public class Piece : MonoBehaviour
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
         public bool m_upgraderResource;
-
-        /// <summary>Amount needed to craft (quality 1) or to reach the given quality.</summary>
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 }
 
@@ -155,7 +141,6 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
@@ -171,22 +156,8 @@ public class CharacterDrop : MonoBehaviour
         public int m_amountMin = 1;
         public int m_amountMax = 1;
         public float m_chance = 1f;
-        public bool m_onePerPlayer;
-        public bool m_levelMultiplier = true;
     }
 
-    /// <summary>Rolls each drop's chance and amount.</summary>
-    public List<KeyValuePair<GameObject, int>> GenerateDropList()
-    {
-        var result = new List<KeyValuePair<GameObject, int>>();
-        foreach (Drop drop in m_drops)
-        {
-            if (drop.m_prefab == null || UnityEngine.Random.value > drop.m_chance) continue;
-            int amount = UnityEngine.Random.Range(drop.m_amountMin, drop.m_amountMax + 1);
-            if (amount > 0) result.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, amount));
-        }
-        return result;
-    }
 }
 
 public class EffectArea : MonoBehaviour

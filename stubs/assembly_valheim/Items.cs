@@ -16,7 +16,6 @@ public class ItemDrop : MonoBehaviour
         public GameObject m_dropPrefab;
         public int m_stack = 1;
         public int m_quality = 1;
-        public float m_durability = 100f;
 
         /// <summary>Damage at the given quality: base plus per-level growth above quality 1.</summary>
         public HitData.DamageTypes GetDamage(int quality)
@@ -47,11 +46,8 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "";
             public string m_description = "";
             public Sprite[] m_icons = new Sprite[0];
-            public int m_maxQuality = 1;
-            public float m_weight = 1f;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
-            public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public short m_hitVariant;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
@@ -64,7 +60,6 @@ public class ItemDrop : MonoBehaviour
 [Serializable]
 public class Attack
 {
-    public string m_attackAnimation = "";
     public GameObject m_spawnOnHit;
     public float m_spawnOnHitChance;
     public float m_damageMultiplierPerMissingHP;
@@ -80,8 +75,6 @@ public class HitData
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
 
     public DamageTypes m_damage;
-    public Skills.SkillType m_skill;
-    public Vector3 m_point;
     private Character m_attacker;
 
     [Serializable]

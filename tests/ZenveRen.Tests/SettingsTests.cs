@@ -171,7 +171,7 @@ namespace ZenveRen.Tests
         }
 
         private static void Sync(params (string Section, string Key, string Value)[] values) =>
-            SynchronizationManager.Instance.ApplyServerConfiguration(Plugin.PluginGuid,
-                values.Select(v => new KeyValuePair<ConfigDefinition, string>(new ConfigDefinition(v.Section, v.Key), v.Value)), false);
+            SynchronizationManager.Instance.ApplyServerConfiguration(
+                values.Select(v => new KeyValuePair<ConfigDefinition, string>(new ConfigDefinition(v.Section, v.Key), v.Value)));
     }
 }
