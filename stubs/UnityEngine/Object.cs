@@ -95,7 +95,7 @@ namespace UnityEngine
                 // Assets (materials, textures, ...) are copied field by field.
                 var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
                 Object copy = (Object)CreateInstance(original.GetType());
-                CopyFields(original, copy, original.GetType(), map, true);
+                CopyFields(original, copy, original.GetType(), map);
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
@@ -113,9 +113,9 @@ namespace UnityEngine
 
             foreach (var (source, copy) in pairs)
             {
-                CopyFields(source, copy, typeof(GameObject), objects, false);
+                CopyFields(source, copy, typeof(GameObject), objects);
                 foreach (Component c in source.m_components)
-                    CopyFields(c, objects[c], c.GetType(), objects, false);
+                    CopyFields(c, objects[c], c.GetType(), objects);
             }
 
             GameObject rootCopy = (GameObject)objects[sourceRoot];
@@ -147,13 +147,13 @@ namespace UnityEngine
             return ctor != null ? ctor.Invoke(null) : RuntimeHelpers.GetUninitializedObject(type);
         }
 
-        private static void CopyFields(object source, object target, Type type, Dictionary<object, object> map, bool isAsset)
+        private static void CopyFields(object source, object target, Type type, Dictionary<object, object> map)
         {
             for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
             {
                 foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (field.IsNotSerialized || field.IsInitOnly && t == typeof(Object)) continue;
+                    if (field.IsNotSerialized) continue;
                     field.SetValue(target, CopyValue(field.GetValue(source), map));
                 }
             }
@@ -188,7 +188,7 @@ namespace UnityEngine
             {
                 object copy = RuntimeHelpers.GetUninitializedObject(type);
                 if (!type.IsValueType) map[value] = copy;
-                CopyFields(value, copy, type, map, false);
+                CopyFields(value, copy, type, map);
                 return copy;
             }
             return value;
