@@ -118,9 +118,9 @@ namespace ZenveRen.Tests
             Assert.Contains("Registered SwordGold_Veydris without purple accents: the matching Nord/Frostfire sword mask was unavailable.", log);
             Assert.Contains("Registered SwordGold_Veydris without Primal Spores: the Nidhogg source or matching sword attachment paths were unavailable.", log);
 
-            Assert.Contains("[Info   :  ZenveRen] Skipping AxeGold_Draumyx: base Nord weapon is unavailable.", log);
-            Assert.Contains("[Warning:  ZenveRen] Skipping THSwordGold_Draumyx: THSwordGold_Grimvarn visual source is unavailable.", log);
-            Assert.Contains("[Warning:  ZenveRen] Skipping THSwordGold_Veydris: matching Draumyx source prefab is unavailable.", log);
+            Assert.Contains("[Info   :ZenveRen] Skipping AxeGold_Draumyx: base Nord weapon is unavailable.", log);
+            Assert.Contains("[Warning:ZenveRen] Skipping THSwordGold_Draumyx: THSwordGold_Grimvarn visual source is unavailable.", log);
+            Assert.Contains("[Warning:ZenveRen] Skipping THSwordGold_Veydris: matching Draumyx source prefab is unavailable.", log);
             Assert.Null(db.GetItemPrefab("THSwordGold_Draumyx") ?? db.GetItemPrefab("THSwordGold_Veydris"));
 
             Assert.Contains("Skipping duplicate gem weapon MaceGold_Draumyx.", log);

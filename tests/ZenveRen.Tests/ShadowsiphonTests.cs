@@ -104,13 +104,13 @@ namespace ZenveRen.Tests
 
                 if (!orb || !warrior)
                 {
-                    Assert.Contains("[Warning:  ZenveRen] Could not register Shadowsiphon Essence: Frostfire Essence or Fallen Warrior prefab is unavailable.", log);
+                    Assert.Contains("[Warning:ZenveRen] Could not register Shadowsiphon Essence: Frostfire Essence or Fallen Warrior prefab is unavailable.", log);
                     Assert.Null(db.GetItemPrefab("OrbShadowSiphon"));
                     Assert.Empty(drops?.m_drops ?? new System.Collections.Generic.List<CharacterDrop.Drop>());
                 }
                 else
                 {
-                    Assert.Contains("[Warning:  ZenveRen] Could not add Shadowsiphon Essence: Fallen Warrior has no CharacterDrop component.", log);
+                    Assert.Contains("[Warning:ZenveRen] Could not add Shadowsiphon Essence: Fallen Warrior has no CharacterDrop component.", log);
                     Assert.NotNull(db.GetItemPrefab("OrbShadowSiphon"));
                     Assert.DoesNotContain("Registered Shadowsiphon Essence", log);
                 }
