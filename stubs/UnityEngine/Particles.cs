@@ -101,9 +101,7 @@ namespace UnityEngine
         [Serializable]
         public struct Particle
         {
-            public Vector3 position, velocity;
-            public float remainingLifetime, startLifetime, startSize;
-            public Color32 startColor;
+            public Vector3 position;
         }
 
         /// <summary>The settings every module reads and writes.</summary>
