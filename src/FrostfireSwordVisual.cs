@@ -135,6 +135,9 @@ namespace ZenveRen
                 }
 
                 GameObject branch = UnityEngine.Object.Instantiate(sourceRoot.gameObject, parent, false);
+                // Instantiate appends "(Clone)"; the source name is restored so the duplicate
+                // check above matches this branch on the next run.
+                branch.name = sourceRoot.name;
                 CopyTransform(sourceRoot, branch.transform);
                 branch.SetActive(sourceRoot.gameObject.activeSelf);
                 RecolorParticles(branch);

@@ -418,6 +418,9 @@ internal static class GrimvarnSwordVisual
                 Transform cloud = FindCloudForAnchor(sourceRoot, sourceClouds, anchor, targetRoot, index);
                 if (cloud == null) { continue; }
 
+                // Clouds left by an earlier run lost their particles above, and the attach step
+                // would keep them, so they are removed first.
+                RemoveExistingGrimvarnClouds(anchor);
                 AttachCloudAtWeaponAnchor(anchor, cloud, item.ItemDrop.transform, bloodLightningPrefab.transform);
                 copied++;
             }
@@ -832,6 +835,8 @@ internal static class GrimvarnSwordVisual
         foreach (Transform child in sourceRoot)
         {
             GameObject copy = Object.Instantiate(child.gameObject, targetRoot, worldPositionStays: false);
+            // Keeps the source name, so authored paths still find the copied nodes.
+            copy.name = child.name;
             CopyTransform(child, copy.transform);
         }
     }

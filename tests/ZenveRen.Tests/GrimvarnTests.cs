@@ -1,4 +1,5 @@
 using System.Linq;
+using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 using ZenveRen.Example;
@@ -13,7 +14,8 @@ namespace ZenveRen.Tests
             using var host = new Host();
             GameObject axe = GemWorld.Nord("AxeGold");
             GameObject frostfire = VanillaWorld.FrostfireWeapon("AxeGold_FrostFire", "Frostfire Axe", 100f, 18f);
-            ObjectDB objectDb = GemWorld.Wake(axe, frostfire, GemWorld.BloodLightning("AxeGold_BloodLightning"));
+            ObjectDB objectDb = GemWorld.Wake(axe, frostfire, GemWorld.BloodLightning("AxeGold_BloodLightning"),
+                GemWorld.Nord("MaceGold"), VanillaWorld.FrostfireWeapon("MaceGold_FrostFire", "Frostfire Mace", 100f, 18f), GemWorld.BloodLightning("MaceGold_BloodLightning", "attach/default"));
 
             ItemDrop frost = GemWorld.Registered(objectDb, "AxeGold_Grimvarn");
             ItemDrop.ItemData.SharedData shared = frost.m_itemData.m_shared;
@@ -30,6 +32,11 @@ namespace ZenveRen.Tests
             Assert.Equal(Color.white, clouds.main.startColor.color);
             Assert.NotNull(frostfire.transform.Find("attach/default/Burny vfx").GetComponent<ParticleSystem>());
             Assert.Equal(0f, axe.GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_frost);
+
+            // Clouds whose parent path exists on the copied Frostfire tree are placed there.
+            Transform mace = GemWorld.Registered(objectDb, "MaceGold_Grimvarn").transform;
+            Assert.Equal(Color.white, mace.Find("attach/default/Clouds(Clone)").GetComponent<ParticleSystem>().main.startColor.color);
+            Assert.Null(mace.Find("attach/default/Burny vfx/GrimvarnClouds"));
         }
 
         [Fact]
@@ -61,8 +68,12 @@ namespace ZenveRen.Tests
             GemWorld.Fire(frostfire, "attach/default/Burny vfx/flames");
             GemWorld.Fire(frostfire, "attach/default/Burny vfx/flare");
             ObjectDB objectDb = null;
+            GameObject axesFrostfire = VanillaWorld.FrostfireWeapon("VAGold_dualaxes_frostfire", "Frostfire Dual Axes", 90f, 18f);
+            GemWorld.Fire(axesFrostfire, "attach/frostfire_vfx_right");
+            GameObject axesThunderblood = GemWorld.BloodLightning("VAGold_dualaxes_thunderblood", "attach/right");
             string log = Host.Logged(() => objectDb = GemWorld.Wake(GemWorld.Nord("SwordGold"), frostfire, GemWorld.BloodLightning("SwordGold_BloodLightning"),
-                GemWorld.Nord("AxeGold"), VanillaWorld.FrostfireWeapon("AxeGold_FrostFire", "Frostfire Axe", 100f, 18f)));
+                GemWorld.Nord("AxeGold"), VanillaWorld.FrostfireWeapon("AxeGold_FrostFire", "Frostfire Axe", 100f, 18f),
+                GemWorld.Nord("VAGold_dualaxes"), axesFrostfire, axesThunderblood));
 
             ItemDrop sword = GemWorld.Registered(objectDb, "SwordGold_Grimvarn");
             Assert.Equal(sword.gameObject, sword.m_itemData.m_dropPrefab);
@@ -77,6 +88,12 @@ namespace ZenveRen.Tests
             Assert.DoesNotContain("No matching BloodLightning Clouds prefab found for SwordGold;", log);
             Assert.Contains("No matching BloodLightning Clouds prefab found for AxeGold; using SwordGold_BloodLightning Clouds", log);
             Assert.NotNull(GemWorld.Registered(objectDb, "AxeGold_Grimvarn").GetComponentsInChildren<Transform>(true).Single(t => t.name == "Burny vfx").Find("GrimvarnClouds"));
+
+            // Rebuilding the cloned dual axes again leaves every fire anchor with playing clouds.
+            Assert.Equal(2, GrimvarnSwordVisual.ReplaceFireOnFrostfireClone(ItemManager.Instance.GetItem("VAGold_dualaxes_Grimvarn"), axesFrostfire, axesThunderblood));
+            Transform[] anchors = GemWorld.Registered(objectDb, "VAGold_dualaxes_Grimvarn").GetComponentsInChildren<Transform>(true).Where(t => t.name == "GrimvarnClouds").ToArray();
+            Assert.Equal(2, anchors.Length);
+            Assert.All(anchors, anchor => Assert.NotNull(anchor.GetComponentInChildren<ParticleSystem>(true)));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 using ZenveRen.Example;
@@ -29,10 +30,11 @@ namespace ZenveRen.Tests
             Assert.Equal(("blackforge", 4), (recipe.m_craftingStation.name, recipe.m_minStationLevel));
             Assert.Equal(new[] { "Gold 10/10", "SwordGold 1/0", "AncientGemstoneOrange 1/1", "Upgrader7Weapon 1/0*" }, GemWorld.Resources(recipe));
 
-            Transform flames = fire.transform.Find("attach/default/Burny vfx(Clone)");
+            Transform flames = fire.transform.Find("attach/default/Burny vfx");
             ParticleSystem.MinMaxGradient startColor = flames.GetComponent<ParticleSystem>().main.startColor;
             Assert.Equal((new Color(1f, 0.24f, 0.035f, 1f), new Color(1f, 0.78f, 0.22f, 1f)), (startColor.colorMin, startColor.colorMax));
             Assert.Equal(WarmLight, flames.GetComponent<Light>().color);
+            Assert.Equal(0, FrostfireSwordVisual.AttachWarmFireBranches(ItemManager.Instance.GetItem("SwordGold_Solryth"), frostfire));
             Assert.Null(sword.transform.Find("attach/default/Burny vfx"));
             ItemDrop.ItemData.SharedData baseShared = sword.GetComponent<ItemDrop>().m_itemData.m_shared;
             Assert.Equal((110f, 0f, "SwordGold"), (baseShared.m_damages.m_slash, baseShared.m_damages.m_fire, baseShared.m_name));
