@@ -574,9 +574,10 @@ namespace ZenveRen
                     return new ParticleSystem.MinMaxGradient(
                         TintGradient(source.gradientMin),
                         TintGradient(source.gradientMax));
-                // RandomColor samples from its single gradient, so only that gradient is tinted.
+                // RandomColor samples from its single gradient, so only that gradient is tinted;
+                // the gradient constructor sets Gradient mode, so RandomColor is set back.
                 case ParticleSystemGradientMode.RandomColor:
-                    return new ParticleSystem.MinMaxGradient(TintGradient(source.gradient));
+                    return new ParticleSystem.MinMaxGradient(TintGradient(source.gradient)) { mode = ParticleSystemGradientMode.RandomColor };
                 default:
                     return source;
             }

@@ -614,6 +614,10 @@ namespace ZenveRen
                 return 0;
             }
 
+            // The glow is renamed below, so ReplaceChild's lookup by source name misses an earlier
+            // copy; that copy is removed here.
+            var oldGlow = targetAttach.Find("DraumyxGlow");
+            if (oldGlow != null) UnityEngine.Object.DestroyImmediate(oldGlow.gameObject);
             var glow = ReplaceChild(sourceGlow, targetAttach, GlowColor);
             glow.name = "DraumyxGlow";
             // The glow is forced on after ReplaceChild copied the source's activation state.
@@ -1487,9 +1491,8 @@ namespace ZenveRen
                 }
 
                 string anchorName = "DraumyxBloodSwirls_" + mapped;
-                // The existing object is looked up under the swirl name, but the new anchor gets
-                // "Anchor" appended, so this lookup does not find that anchor.
-                var existing = targetFrame.Find(anchorName);
+                // The anchor from an earlier run is looked up under the name it is given below.
+                var existing = targetFrame.Find(anchorName + "Anchor");
                 if (existing != null) UnityEngine.Object.DestroyImmediate(existing.gameObject);
                 var anchor = new GameObject(anchorName + "Anchor");
                 anchor.transform.SetParent(targetFrame, false);
@@ -1922,6 +1925,7 @@ namespace ZenveRen
             var existing = targetParent.Find(source.name);
             if (existing != null) UnityEngine.Object.DestroyImmediate(existing.gameObject);
             var clone = UnityEngine.Object.Instantiate(source.gameObject, targetParent, false);
+            clone.name = source.name;
             CopyTransform(source, clone.transform);
             RecolorParticles(clone, tint);
             RecolorLights(clone, tint);

@@ -53,6 +53,8 @@ internal static class GrimvarnSwordVisual
         // Replaces Clouds left by an earlier run instead of adding a second set.
         if (existingClouds != null) { Object.DestroyImmediate(existingClouds.gameObject); }
         GameObject clouds = Object.Instantiate(sourceClouds.gameObject, targetLightning, worldPositionStays: false);
+        // Keeps the source name, so the lookup above finds these Clouds on the next run.
+        clouds.name = sourceClouds.name;
         CopyTransform(sourceClouds, clouds.transform);
         TintParticles(clouds, cloudsColor);
         clouds.SetActive(sourceClouds.gameObject.activeSelf);
@@ -248,7 +250,7 @@ internal static class GrimvarnSwordVisual
         // Clears any Clouds that came along with the Frostfire children, so only the tuned copies
         // remain.
         foreach (Transform old in FindClouds(target)) { Object.DestroyImmediate(old.gameObject); }
-        return CopyTunedCloudsToParent(sourceClouds, parent, targetItem, sourceCloudsRoot);
+        return CopyTunedCloudsToParent(sourceClouds, parent, targetItem, bloodLightningItem);
     }
 
     private static Transform FindNamedTransform(Transform root, string name)
@@ -784,8 +786,8 @@ internal static class GrimvarnSwordVisual
             if (!inside)
             {
                 ParticleSystemRenderer renderer = particleSystem.GetComponent<ParticleSystemRenderer>();
-                if (renderer != null) { Object.DestroyImmediate(renderer); }
                 Object.DestroyImmediate(particleSystem);
+                if (renderer != null) { Object.DestroyImmediate(renderer); }
             }
         }
     }
@@ -872,8 +874,9 @@ internal static class GrimvarnSwordVisual
         foreach (ParticleSystem particleSystem in fireRoot.GetComponentsInChildren<ParticleSystem>(true))
         {
             ParticleSystemRenderer renderer = particleSystem.GetComponent<ParticleSystemRenderer>();
-            if (renderer != null) { Object.DestroyImmediate(renderer); }
+            // The system goes first: its renderer can't be destroyed while the system exists.
             Object.DestroyImmediate(particleSystem);
+            if (renderer != null) { Object.DestroyImmediate(renderer); }
         }
     }
 

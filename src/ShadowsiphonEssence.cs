@@ -219,21 +219,21 @@ namespace ZenveRen
         }
 
         /// <summary>
-        /// Renderers are removed before their particle systems because a ParticleSystemRenderer
+        /// Particle systems are removed before their renderers because a ParticleSystemRenderer
         /// can't be destroyed while its ParticleSystem still exists.
         /// </summary>
         private static void RemoveFlamesAndTintLights(Transform branch, out int systemsRemoved, out int renderersRemoved, out int lightsTinted)
         {
             var renderers = branch.GetComponentsInChildren<ParticleSystemRenderer>(true);
-            foreach (var renderer in renderers)
-            {
-                UnityEngine.Object.DestroyImmediate(renderer);
-            }
-
             var systems = branch.GetComponentsInChildren<ParticleSystem>(true);
             foreach (var system in systems)
             {
                 UnityEngine.Object.DestroyImmediate(system);
+            }
+
+            foreach (var renderer in renderers)
+            {
+                UnityEngine.Object.DestroyImmediate(renderer);
             }
 
             var lights = branch.GetComponentsInChildren<Light>(true);

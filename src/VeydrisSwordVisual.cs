@@ -150,21 +150,25 @@ namespace ZenveRen
                 if (emitters.Length > 1)
                 {
                     Vector3 center = Vector3.zero;
-                    foreach (ParticleSystem emitter in emitters)
+                    // Positions are read before any emitter moves, so a child emitter that moves
+                    // along with its parent is still placed from where it started.
+                    Vector3[] startLocals = new Vector3[emitters.Length];
+                    for (int index = 0; index < emitters.Length; index++)
                     {
-                        center += anchor.InverseTransformPoint(emitter.transform.position);
+                        startLocals[index] = anchor.InverseTransformPoint(emitters[index].transform.position);
+                        center += startLocals[index];
                     }
                     center /= emitters.Length;
 
-                    foreach (ParticleSystem emitter in emitters)
+                    for (int index = 0; index < emitters.Length; index++)
                     {
-                        Transform emitterTransform = emitter.transform;
-                        Vector3 local = anchor.InverseTransformPoint(emitterTransform.position);
+                        Transform emitterTransform = emitters[index].transform;
+                        Vector3 local = startLocals[index];
                         // Each emitter moves toward the centroid by the multiplier. For example,
                         // with 0.5 an emitter 0.4 units from the centre ends up 0.2 units away.
                         Vector3 compressed = center + (local - center) * targetEmitterSpacingMultiplier;
-                        // The emitter's world position is set, so child emitters move along with
-                        // their compressed parents and can end up moved twice.
+                        // The world position is set, so each emitter ends at its own compressed
+                        // place even after its parent moved.
                         emitterTransform.position = anchor.TransformPoint(compressed);
                     }
                 }
@@ -757,18 +761,18 @@ namespace ZenveRen
                 glowCopy.SetActive(glow.gameObject.activeSelf);
 
                 MeshRenderer meshRenderer = glowCopy.GetComponent<MeshRenderer>();
+                MeshFilter meshFilter = glowCopy.GetComponent<MeshFilter>();
+                // Counted before DestroyImmediate, because destroyed components compare as null
+                // afterwards.
+                int removedDualSwordMeshComponents = (meshRenderer != null ? 1 : 0) + (meshFilter != null ? 1 : 0);
                 if (meshRenderer != null)
                 {
                     UnityEngine.Object.DestroyImmediate(meshRenderer);
                 }
-                MeshFilter meshFilter = glowCopy.GetComponent<MeshFilter>();
                 if (meshFilter != null)
                 {
                     UnityEngine.Object.DestroyImmediate(meshFilter);
                 }
-                // The references still compare as non-null in C# after DestroyImmediate, so this
-                // counts what existed before the removal.
-                int removedDualSwordMeshComponents = (meshRenderer != null ? 1 : 0) + (meshFilter != null ? 1 : 0);
 
                 int glowCount = ConfigureVeydrisSporeBranch(glowCopy);
                 int lightsTinted = 0;

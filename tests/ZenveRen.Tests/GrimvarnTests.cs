@@ -82,7 +82,7 @@ namespace ZenveRen.Tests
             Transform flames = sword.transform.Find("attach/default/Burny vfx");
             Assert.Equal(0, flames.childCount);
             Assert.NotNull(flames.GetComponent<Light>());
-            Assert.Equal(Color.white, sword.transform.Find("attach/default/VFX/Clouds(Clone)").GetComponent<ParticleSystem>().main.startColor.color);
+            Assert.Equal(Color.white, sword.transform.Find("attach/default/VFX/Clouds").GetComponent<ParticleSystem>().main.startColor.color);
             Assert.Equal(2, frostfire.transform.Find("attach/default/Burny vfx").childCount);
 
             Assert.DoesNotContain("No matching BloodLightning Clouds prefab found for SwordGold;", log);
