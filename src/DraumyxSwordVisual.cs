@@ -179,8 +179,8 @@ namespace ZenveRen
         /// </summary>
         internal static int RecolorVeydrisMaskedAccents(CustomItem item, GameObject nordPrefab, GameObject frostfirePrefab,
             string nordTextureName, string frostfireTextureName, string weaponLabel,
-            int subgroupsPerSurface = 20, int materialsPerSubgroup = 30, bool includeHitEffect = false, float warmAccentThreshold = 0.625f,
-            int hueBandDegrees = 12, int warmMaximumHueDegrees = 16)
+            int minGreenRedDifference = 20, int minBlueRedDifference = 30, bool requireWarmNordAccent = false, float accentStartFraction = 0.625f,
+            int warmRedGreenDifference = 12, int warmRedBlueDifference = 16)
         {
             if (item?.ItemDrop == null || nordPrefab == null || frostfirePrefab == null) return 0;
             var nord = FindAlbedo(nordPrefab, nordTextureName);
@@ -192,7 +192,7 @@ namespace ZenveRen
             int materialsReplaced = 0;
             foreach (var renderer in item.ItemDrop.GetComponentsInChildren<Renderer>(true))
                 materialsReplaced += RecolorVeydrisRenderer(renderer, materialName, nord, nordPixels, frostfire, frostfirePixels,
-                    subgroupsPerSurface, materialsPerSubgroup, includeHitEffect, warmAccentThreshold, hueBandDegrees, warmMaximumHueDegrees);
+                    minGreenRedDifference, minBlueRedDifference, requireWarmNordAccent, accentStartFraction, warmRedGreenDifference, warmRedBlueDifference);
             return materialsReplaced;
         }
 

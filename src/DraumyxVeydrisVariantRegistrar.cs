@@ -573,7 +573,7 @@ namespace ZenveRen
             }
             else if (outputPrefab == "AxeGold")
             {
-                // The subgroup and material limits are passed explicitly here. The Veydris axe
+                // The colour margins are passed explicitly here. The Veydris axe
                 // call leaves them at their defaults.
                 tintedMaterials = DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                     item, nordPrefab,
@@ -581,22 +581,22 @@ namespace ZenveRen
                     "nordaxe_d",
                     "nordaxe_frostflame_d",
                     "Axe",
-                    subgroupsPerSurface: 20,
-                    materialsPerSubgroup: 30);
+                    minGreenRedDifference: 20,
+                    minBlueRedDifference: 30);
             }
             else if (outputPrefab == "BattleaxeGold")
             {
-                // The greataxe allows more subgroups and materials (30 and 40) than the one-handed
-                // weapons (20 and 30). It also includes the hit effect.
+                // The greataxe needs wider blue margins (30 and 40) than the one-handed weapons
+                // (20 and 30). It also requires the warm Nord test.
                 tintedMaterials = DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                     item, nordPrefab,
                     PrefabManager.Instance.GetPrefab("BattleaxeGold_FrostFire"),
                     "nordaxe_d",
                     "nordaxe_frostflame_d",
                     "Greataxe",
-                    subgroupsPerSurface: 30,
-                    materialsPerSubgroup: 40,
-                    includeHitEffect: true);
+                    minGreenRedDifference: 30,
+                    minBlueRedDifference: 40,
+                    requireWarmNordAccent: true);
             }
             else if (outputPrefab == "MaceGold")
             {
@@ -606,8 +606,8 @@ namespace ZenveRen
                     "nordmace_d",
                     "nordmace_frostflame_d",
                     "Mace",
-                    subgroupsPerSurface: 20,
-                    materialsPerSubgroup: 30);
+                    minGreenRedDifference: 20,
+                    minBlueRedDifference: 30);
             }
             else if (outputPrefab == "AtgeirGold")
             {
@@ -617,8 +617,8 @@ namespace ZenveRen
                     "NordAtgier_d",
                     "NordAtgier_FrostFlame_d",
                     "Atgeir",
-                    subgroupsPerSurface: 20,
-                    materialsPerSubgroup: 30);
+                    minGreenRedDifference: 20,
+                    minBlueRedDifference: 30);
             }
             else if (outputPrefab == "SpearGold")
             {
@@ -628,8 +628,8 @@ namespace ZenveRen
                     "NordAtgier_d",
                     "NordAtgier_FrostFlame_d",
                     "Spear",
-                    subgroupsPerSurface: 20,
-                    materialsPerSubgroup: 30);
+                    minGreenRedDifference: 20,
+                    minBlueRedDifference: 30);
             }
             else if (outputPrefab == "KnifeGold")
             {
@@ -640,8 +640,8 @@ namespace ZenveRen
                     "NordAtgier_d",
                     "NordAtgier_FrostFlame_d",
                     "Dagger",
-                    subgroupsPerSurface: 20,
-                    materialsPerSubgroup: 30);
+                    minGreenRedDifference: 20,
+                    minBlueRedDifference: 30);
             }
             else if (outputPrefab == "BowGold")
             {
@@ -651,13 +651,13 @@ namespace ZenveRen
                     "nordbow_d",
                     "nordbow_frostflame_d",
                     "Bow",
-                    subgroupsPerSurface: 20,
-                    materialsPerSubgroup: 30,
-                    warmAccentThreshold: 0.5f);
+                    minGreenRedDifference: 20,
+                    minBlueRedDifference: 30,
+                    accentStartFraction: 0.5f);
             }
             else if (outputPrefab == "CrossbowGold")
             {
-                // The crossbow uses the buckler texture as its base, with a lower warm threshold
+                // The crossbow uses the buckler texture as its base, with an earlier accent start
                 // of 0.28.
                 tintedMaterials = DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                     item, nordPrefab,
@@ -665,9 +665,9 @@ namespace ZenveRen
                     "BloodGold_buckler_d",
                     "nordcrossbow_frostflame_d",
                     "Crossbow",
-                    subgroupsPerSurface: 20,
-                    materialsPerSubgroup: 30,
-                    warmAccentThreshold: 0.28f);
+                    minGreenRedDifference: 20,
+                    minBlueRedDifference: 30,
+                    accentStartFraction: 0.28f);
             }
             else if (outputPrefab == "SledgeGold")
             {
@@ -677,39 +677,39 @@ namespace ZenveRen
                     "nordsledge_d",
                     "nordsledge_frostflame_d",
                     "Sledge",
-                    subgroupsPerSurface: 20,
-                    materialsPerSubgroup: 30);
+                    minGreenRedDifference: 20,
+                    minBlueRedDifference: 30);
             }
             else if (outputPrefab == "THSwordGold")
             {
-                // The greatsword uses tighter limits (8 subgroups, 12 materials) together with
-                // narrow hue values. These match the Veydris greatsword call exactly.
+                // The greatsword uses narrower blue margins (8 and 12) together with narrow warm
+                // margins. These match the Veydris greatsword call exactly.
                 tintedMaterials = DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                     item, nordPrefab,
                     PrefabManager.Instance.GetPrefab("THSwordGold_FrostFire"),
                     "nordlongsword_d",
                     "nordlongsword_frostflame_d",
                     "Greatsword",
-                    subgroupsPerSurface: 8,
-                    materialsPerSubgroup: 12,
-                    includeHitEffect: true,
-                    warmAccentThreshold: 0.5f,
-                    hueBandDegrees: 4,
-                    warmMaximumHueDegrees: 7);
+                    minGreenRedDifference: 8,
+                    minBlueRedDifference: 12,
+                    requireWarmNordAccent: true,
+                    accentStartFraction: 0.5f,
+                    warmRedGreenDifference: 4,
+                    warmRedBlueDifference: 7);
             }
             else if (outputPrefab == "FistGold")
             {
-                // A warm threshold of 0 is used only by the Knucklechains.
+                // An accent start of 0 is used only by the Knucklechains.
                 tintedMaterials = DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                     item, nordPrefab,
                     PrefabManager.Instance.GetPrefab("FistGold_FrostFire"),
                     "nordfistweapon_d",
                     "nordfistweapon_frostflame_d",
                     "Knucklechains",
-                    subgroupsPerSurface: 20,
-                    materialsPerSubgroup: 30,
-                    includeHitEffect: true,
-                    warmAccentThreshold: 0f);
+                    minGreenRedDifference: 20,
+                    minBlueRedDifference: 30,
+                    requireWarmNordAccent: true,
+                    accentStartFraction: 0f);
             }
             else if (outputPrefab == "SwordGoldDual")
             {
@@ -722,8 +722,8 @@ namespace ZenveRen
                     "nordsword_d",
                     "nordsword_fristflame_d",
                     "Dual Swords",
-                    subgroupsPerSurface: 20,
-                    materialsPerSubgroup: 30);
+                    minGreenRedDifference: 20,
+                    minBlueRedDifference: 30);
             }
 
             // Zero means no material was recoloured. The item is still registered, just with the
@@ -1054,7 +1054,7 @@ namespace ZenveRen
                 {
                     GameObject frostfireSource = PrefabManager.Instance.GetPrefab(
                         "AxeGold_FrostFire");
-                    // Uses the default subgroup and material limits. The Shadowsiphon axe passes
+                    // Uses the default colour margins. The Shadowsiphon axe passes
                     // 20 and 30 explicitly.
                     if (DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                             variant, baseWeapon, frostfireSource,
@@ -1072,8 +1072,8 @@ namespace ZenveRen
                     if (DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                             variant, baseWeapon, frostfireSource,
                             "nordaxe_d", "nordaxe_frostflame_d", "Greataxe",
-                            subgroupsPerSurface: 30, materialsPerSubgroup: 40,
-                            includeHitEffect: true) == 0)
+                            minGreenRedDifference: 30, minBlueRedDifference: 40,
+                            requireWarmNordAccent: true) == 0)
                     {
                         logger.LogWarning(
                             "Registered BattleaxeGold_Veydris without purple accents: " +
@@ -1139,8 +1139,8 @@ namespace ZenveRen
                     if (DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                             variant, baseWeapon, frostfireSource,
                             "nordbow_d", "nordbow_frostflame_d", "Bow",
-                            subgroupsPerSurface: 20, materialsPerSubgroup: 30,
-                            warmAccentThreshold: 0.5f) == 0)
+                            minGreenRedDifference: 20, minBlueRedDifference: 30,
+                            accentStartFraction: 0.5f) == 0)
                     {
                         logger.LogWarning(
                             "Registered BowGold_Veydris without purple accents: " +
@@ -1154,7 +1154,7 @@ namespace ZenveRen
                     if (DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                             variant, baseWeapon, frostfireSource,
                             "BloodGold_buckler_d", "nordcrossbow_frostflame_d",
-                            "Crossbow", warmAccentThreshold: 0.28f) == 0)
+                            "Crossbow", accentStartFraction: 0.28f) == 0)
                     {
                         logger.LogWarning(
                             "Registered CrossbowGold_Veydris without purple accents: " +
@@ -1181,10 +1181,10 @@ namespace ZenveRen
                     if (DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                             variant, baseWeapon, frostfireSource,
                             "nordlongsword_d", "nordlongsword_frostflame_d",
-                            "Greatsword", subgroupsPerSurface: 8,
-                            materialsPerSubgroup: 12, includeHitEffect: true,
-                            warmAccentThreshold: 0.5f, hueBandDegrees: 4,
-                            warmMaximumHueDegrees: 7) == 0)
+                            "Greatsword", minGreenRedDifference: 8,
+                            minBlueRedDifference: 12, requireWarmNordAccent: true,
+                            accentStartFraction: 0.5f, warmRedGreenDifference: 4,
+                            warmRedBlueDifference: 7) == 0)
                     {
                         logger.LogWarning(
                             "Registered THSwordGold_Veydris without purple accents: " +
@@ -1199,9 +1199,9 @@ namespace ZenveRen
                     if (DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                             variant, baseWeapon, frostfireSource,
                             "nordfistweapon_d", "nordfistweapon_frostflame_d",
-                            "Knucklechains", subgroupsPerSurface: 20,
-                            materialsPerSubgroup: 30, includeHitEffect: true,
-                            warmAccentThreshold: 0f) == 0)
+                            "Knucklechains", minGreenRedDifference: 20,
+                            minBlueRedDifference: 30, requireWarmNordAccent: true,
+                            accentStartFraction: 0f) == 0)
                     {
                         logger.LogWarning(
                             "Registered FistGold_Veydris without purple accents: " +
@@ -1615,7 +1615,7 @@ namespace ZenveRen
                          weapon.Prefab == "SledgeGold" ||
                          weapon.Prefab == "FistGold")
                 {
-                    // These flags select the texture pair, label and warm threshold for the
+                    // These flags select the texture pair, label and accent start for the
                     // weapons that share one generic recolour call.
                     bool isMace = weapon.Prefab == "MaceGold";
                     bool isBow = weapon.Prefab == "BowGold";
@@ -1668,28 +1668,28 @@ namespace ZenveRen
                                             : weapon.Prefab == "BattleaxeGold"
                                                 ? "Greataxe"
                                                 : "Axe";
-                    // The greataxe uses 30 subgroups and 40 materials. Every other weapon in this
-                    // group uses 20 and 30.
-                    int axeSubgroups = weapon.Prefab == "BattleaxeGold" ? 30 : 20;
-                    int axeMaterialsPerSubgroup =
+                    // The greataxe needs green and blue 30 and 40 above red. Every other weapon in
+                    // this group uses 20 and 30.
+                    int minGreenRedDifference = weapon.Prefab == "BattleaxeGold" ? 30 : 20;
+                    int minBlueRedDifference =
                         weapon.Prefab == "BattleaxeGold" ? 40 : 30;
-                    // Default warm threshold 0.625. Exceptions: the bow uses 0.5, the crossbow
+                    // Default accent start 0.625. Exceptions: the bow uses 0.5, the crossbow
                     // 0.28 and the Knucklechains 0.
-                    float warmAccentThreshold = isBow
+                    float accentStartFraction = isBow
                         ? 0.5f
                         : isCrossbow
                             ? 0.28f
                             : isFist
                                 ? 0f
                                 : 0.625f;
-                    // The hit effect is included only for the greataxe and the Knucklechains.
+                    // The warm Nord test is required only for the greataxe and the Knucklechains.
                     if (DraumyxSwordVisual.RecolorWeaponBlueAccentsBlack(
                             variant, baseWeapon, accentSource,
                             detailBase, detailReplacement,
-                            subgroupLabel, axeSubgroups,
-                            axeMaterialsPerSubgroup,
+                            subgroupLabel, minGreenRedDifference,
+                            minBlueRedDifference,
                             weapon.Prefab == "BattleaxeGold" || isFist,
-                            warmAccentThreshold) == 0)
+                            accentStartFraction) == 0)
                     {
                         logger.LogWarning(
                             outputPrefab + " retained its source albedo because " +

@@ -86,7 +86,7 @@ namespace ZenveRen.Tests
             Assert.Equal(new[] { Gold, Gold, Gold, Gold, Gold, Gold, greyPurple, GoldPurple }, AlbedoOf(item.ItemPrefab).GetPixels32());
             // The hit-effect flag asks for a warm Nord texel; a mask start of 0 takes in column 1.
             Assert.Equal(1, DraumyxSwordVisual.RecolorVeydrisMaskedAccents(warmOnly, nord, frostfire, "nordaxe_d", "nordaxe_frostflame_d", "Axe",
-                includeHitEffect: true, warmAccentThreshold: 0f));
+                requireWarmNordAccent: true, accentStartFraction: 0f));
             Assert.Equal(new[] { Gold, GoldPurple, Gold, Gold, Gold, Gold, grey, GoldPurple }, AlbedoOf(warmOnly.ItemPrefab).GetPixels32());
 
             Assert.Equal(new[] { Gold, Gold, Gold, Gold, Gold, Gold, grey, Gold }, nordAlbedo.GetPixels32());
