@@ -164,8 +164,8 @@ namespace ZenveRen
                 var frostfire = frostfirePixels[index];
                 var nord = nordPixels[index];
                 bool bluePixel = frostfire.a > 0 && frostfire.g - frostfire.r >= 20 && frostfire.b - frostfire.r >= 30;
-                bool warmNordAccent = nord.a > 0;
-                if (!bluePixel || !warmNordAccent) continue;
+                bool opaqueNord = nord.a > 0;
+                if (!bluePixel || !opaqueNord) continue;
                 nordPixels[index] = TintVeydrisAccent(nord);
                 recolored++;
             }
@@ -189,11 +189,11 @@ namespace ZenveRen
             var nordPixels = ReadTexturePixels(nord);
             var frostfirePixels = ReadTexturePixels(frostfire);
             string materialName = "Draumyx_Nord" + weaponLabel + "_BlackAccents";
-            int materialsReplaced = 0;
+            int renderersRecolored = 0;
             foreach (var renderer in item.ItemDrop.GetComponentsInChildren<Renderer>(true))
-                materialsReplaced += RecolorVeydrisRenderer(renderer, materialName, nord, nordPixels, frostfire, frostfirePixels,
+                renderersRecolored += RecolorVeydrisRenderer(renderer, materialName, nord, nordPixels, frostfire, frostfirePixels,
                     minGreenRedDifference, minBlueRedDifference, requireWarmNordAccent, accentStartFraction, warmRedGreenDifference, warmRedBlueDifference);
-            return materialsReplaced;
+            return renderersRecolored;
         }
 
         /// <summary>
@@ -606,9 +606,9 @@ namespace ZenveRen
             var sourceGlow = sourcePrefab.transform.Find("attach/UpgraderGlow");
             var targetAttach = item.ItemDrop.transform.Find("attach");
             var targetDefault = targetAttach == null ? null : targetAttach.Find("default");
-            var sourceBurnyVfx = sourcePrefab.transform.Find("attach/default/VFX/Clouds");
+            var sourceClouds = sourcePrefab.transform.Find("attach/default/VFX/Clouds");
 
-            if (sourceGlow == null || targetAttach == null || targetDefault == null || sourceBurnyVfx == null)
+            if (sourceGlow == null || targetAttach == null || targetDefault == null || sourceClouds == null)
             {
                 Debug.LogWarning("[ZenveRen] Draumyx sword visual source or target paths are incomplete.");
                 return 0;
@@ -624,7 +624,7 @@ namespace ZenveRen
             glow.gameObject.SetActive(true);
 
             var targetVfxParent = GetOrCreateChild(targetDefault, "VFX");
-            ReplaceChild(sourceBurnyVfx, targetVfxParent, SmokeColor);
+            ReplaceChild(sourceClouds, targetVfxParent, SmokeColor);
             Debug.Log("[ZenveRen] Added teal BloodLightning glow and Clouds to SwordGold_Draumyx only.");
             return 2;
         }
@@ -640,10 +640,10 @@ namespace ZenveRen
             if (item?.ItemDrop == null || nidhoggBloodPrefab == null) return 0;
             var sourceSwirls = nidhoggBloodPrefab.transform.Find("attach/default/glow/Swirls");
             var targetDefault = item.ItemDrop.transform.Find("attach/default");
-            var sourceElementalEffectArea = sourceSwirls == null ? null : sourceSwirls.parent.parent;
-            var sourceAttach = sourceElementalEffectArea == null ? null : sourceElementalEffectArea.parent;
+            var sourceDefault = sourceSwirls == null ? null : sourceSwirls.parent.parent;
+            var sourceAttach = sourceDefault == null ? null : sourceDefault.parent;
             var targetAttach = targetDefault == null ? null : targetDefault.parent;
-            if (sourceSwirls == null || sourceElementalEffectArea == null || sourceAttach == null || targetDefault == null || targetAttach == null)
+            if (sourceSwirls == null || sourceDefault == null || sourceAttach == null || targetDefault == null || targetAttach == null)
             {
                 Debug.LogWarning("[ZenveRen] Could not find the Nidhogg Swirls source or Draumyx sword default attachment.");
                 return 0;
@@ -656,7 +656,7 @@ namespace ZenveRen
             if (existing != null) UnityEngine.Object.DestroyImmediate(existing.gameObject);
             var anchor = new GameObject("DraumyxSwirlsAnchor");
             anchor.transform.SetParent(targetDefault, false);
-            CopySourceAnchorIntoTargetFrame(sourceAttach, sourceElementalEffectArea, sourceSwirls.parent, targetAttach, targetDefault, anchor.transform);
+            CopySourceAnchorIntoTargetFrame(sourceAttach, sourceDefault, sourceSwirls.parent, targetAttach, targetDefault, anchor.transform);
             // Instantiating with worldPositionStays false and then copying the local transform
             // keeps the branch's offset relative to its anchor exactly as in the source.
             var swirls = UnityEngine.Object.Instantiate(sourceSwirls.gameObject, anchor.transform, false);
@@ -1165,8 +1165,8 @@ namespace ZenveRen
                     return candidate;
             }
 
-            var first = targetRoot.GetComponentsInChildren<T>(true);
-            return first.Length == 0 ? null : first[0];
+            var candidates = targetRoot.GetComponentsInChildren<T>(true);
+            return candidates.Length == 0 ? null : candidates[0];
         }
 
         /// <summary>
@@ -1895,13 +1895,12 @@ namespace ZenveRen
             var sourcePosition = sourceAttachPosition + sourceAttachRotation * sourceAnchorInAttachPosition;
 
             // Express the source position in the target attachment and target default local spaces.
-            var targetWorldPosition = sourcePosition;
             var targetDefaultRotation = targetDefault.localRotation;
             var toAttachLocal = Quaternion.Inverse(targetAttach.localRotation);
             // This is the inverse of the source composition: subtract the target attach offset,
             // then undo its rotation. The result is a position expressed in the target attach's
             // local space.
-            var targetAttachInAttachPosition = toAttachLocal * (targetWorldPosition - targetAttach.localPosition);
+            var targetAttachInAttachPosition = toAttachLocal * (sourcePosition - targetAttach.localPosition);
             targetAnchor.localPosition = Quaternion.Inverse(targetDefaultRotation) * (targetAttachInAttachPosition - targetDefault.localPosition);
 
             // The anchor's world-like rotation is attach, then default, then anchor. The target
