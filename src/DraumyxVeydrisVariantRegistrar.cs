@@ -556,22 +556,20 @@ namespace ZenveRen
             GameObject nordPrefab,
             ManualLogSource logger)
         {
-            // Despite its name, this variable holds the base prefab name, not the "_Shadowsiphon"
-            // output name.
-            string outputPrefab = weapon.Prefab;
+            string weaponPrefab = weapon.Prefab;
             // The dual axes and dual daggers have no mask branch. Returning here keeps the
             // zero-count warning at the bottom from firing for them.
-            if (outputPrefab == "VAGold_dualaxes" || outputPrefab == "VAknife_gold")
+            if (weaponPrefab == "VAGold_dualaxes" || weaponPrefab == "VAknife_gold")
                 return;
 
             int tintedMaterials = 0;
-            if (outputPrefab == "SwordGold")
+            if (weaponPrefab == "SwordGold")
             {
                 tintedMaterials = DraumyxSwordVisual.RecolorVeydrisSwordAccents(
                     item, nordPrefab,
                     PrefabManager.Instance.GetPrefab("SwordGold_FrostFire"));
             }
-            else if (outputPrefab == "AxeGold")
+            else if (weaponPrefab == "AxeGold")
             {
                 // The colour margins are passed explicitly here. The Veydris axe
                 // call leaves them at their defaults.
@@ -584,7 +582,7 @@ namespace ZenveRen
                     minGreenRedDifference: 20,
                     minBlueRedDifference: 30);
             }
-            else if (outputPrefab == "BattleaxeGold")
+            else if (weaponPrefab == "BattleaxeGold")
             {
                 // The greataxe needs wider blue margins (30 and 40) than the one-handed weapons
                 // (20 and 30). It also requires the warm Nord test.
@@ -598,7 +596,7 @@ namespace ZenveRen
                     minBlueRedDifference: 40,
                     requireWarmNordAccent: true);
             }
-            else if (outputPrefab == "MaceGold")
+            else if (weaponPrefab == "MaceGold")
             {
                 tintedMaterials = DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                     item, nordPrefab,
@@ -609,7 +607,7 @@ namespace ZenveRen
                     minGreenRedDifference: 20,
                     minBlueRedDifference: 30);
             }
-            else if (outputPrefab == "AtgeirGold")
+            else if (weaponPrefab == "AtgeirGold")
             {
                 tintedMaterials = DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                     item, nordPrefab,
@@ -620,7 +618,7 @@ namespace ZenveRen
                     minGreenRedDifference: 20,
                     minBlueRedDifference: 30);
             }
-            else if (outputPrefab == "SpearGold")
+            else if (weaponPrefab == "SpearGold")
             {
                 tintedMaterials = DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                     item, nordPrefab,
@@ -631,7 +629,7 @@ namespace ZenveRen
                     minGreenRedDifference: 20,
                     minBlueRedDifference: 30);
             }
-            else if (outputPrefab == "KnifeGold")
+            else if (weaponPrefab == "KnifeGold")
             {
                 // The dagger reuses the atgeir textures, as the spear does.
                 tintedMaterials = DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
@@ -643,7 +641,7 @@ namespace ZenveRen
                     minGreenRedDifference: 20,
                     minBlueRedDifference: 30);
             }
-            else if (outputPrefab == "BowGold")
+            else if (weaponPrefab == "BowGold")
             {
                 tintedMaterials = DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                     item, nordPrefab,
@@ -655,7 +653,7 @@ namespace ZenveRen
                     minBlueRedDifference: 30,
                     accentStartFraction: 0.5f);
             }
-            else if (outputPrefab == "CrossbowGold")
+            else if (weaponPrefab == "CrossbowGold")
             {
                 // The crossbow uses the buckler texture as its base, with an earlier accent start
                 // of 0.28.
@@ -669,7 +667,7 @@ namespace ZenveRen
                     minBlueRedDifference: 30,
                     accentStartFraction: 0.28f);
             }
-            else if (outputPrefab == "SledgeGold")
+            else if (weaponPrefab == "SledgeGold")
             {
                 tintedMaterials = DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
                     item, nordPrefab,
@@ -680,7 +678,7 @@ namespace ZenveRen
                     minGreenRedDifference: 20,
                     minBlueRedDifference: 30);
             }
-            else if (outputPrefab == "THSwordGold")
+            else if (weaponPrefab == "THSwordGold")
             {
                 // The greatsword uses narrower blue margins (8 and 12) together with narrow warm
                 // margins. These match the Veydris greatsword call exactly.
@@ -697,7 +695,7 @@ namespace ZenveRen
                     warmRedGreenDifference: 4,
                     warmRedBlueDifference: 7);
             }
-            else if (outputPrefab == "FistGold")
+            else if (weaponPrefab == "FistGold")
             {
                 // An accent start of 0 is used only by the Knucklechains.
                 tintedMaterials = DraumyxSwordVisual.RecolorVeydrisMaskedAccents(
@@ -711,7 +709,7 @@ namespace ZenveRen
                     requireWarmNordAccent: true,
                     accentStartFraction: 0f);
             }
-            else if (outputPrefab == "SwordGoldDual")
+            else if (weaponPrefab == "SwordGoldDual")
             {
                 // The dual swords take their mask reference from the one-handed Nord sword rather
                 // than from nordPrefab, and share the sword's FrostFire source.
@@ -966,16 +964,16 @@ namespace ZenveRen
             bool useFrostfireSource = weapon.Prefab == "SwordGold" && gem.Suffix == "Draumyx";
             // The Draumyx greatsword is the only Draumyx variant that is skipped outright when its
             // Grimvarn source is missing; the others fall back to the Nord base.
-            bool useBlackbloodGreatswordSource =
+            bool useGrimvarnGreatswordSource =
                 weapon.Prefab == "THSwordGold" && gem.Suffix == "Draumyx";
             bool useVeydrisSource = gem.Suffix == "Veydris";
-            bool usePrefixDraumyxSource = gem.Suffix == "Draumyx" && !useFrostfireSource;
-            GameObject veydrisPrefab = useVeydrisSource
+            bool useGrimvarnSource = gem.Suffix == "Draumyx" && !useFrostfireSource;
+            GameObject draumyxPrefab = useVeydrisSource
                 ? PrefabManager.Instance.GetPrefab(weapon.Prefab + "_Draumyx")
                 : null;
             // Veydris depends on the Draumyx variant registered earlier in the same Register pass.
             // If that was skipped, Veydris is skipped too.
-            if (useVeydrisSource && veydrisPrefab == null)
+            if (useVeydrisSource && draumyxPrefab == null)
             {
                 logger.LogWarning("Skipping " + outputPrefab +
                     ": matching Draumyx source prefab is unavailable.");
@@ -986,11 +984,11 @@ namespace ZenveRen
                 : null;
             // Looked up for every Draumyx weapon except the sword. The VAknife_gold ground clouds
             // step reads it again further down.
-            GameObject blackbloodGreatswordPrefab = usePrefixDraumyxSource
+            GameObject grimvarnPrefab = useGrimvarnSource
                 ? PrefabManager.Instance.GetPrefab(weapon.Prefab + "_Grimvarn")
                 : null;
-            if (useBlackbloodGreatswordSource &&
-                blackbloodGreatswordPrefab == null)
+            if (useGrimvarnGreatswordSource &&
+                grimvarnPrefab == null)
             {
                 logger.LogWarning(
                     "Skipping THSwordGold_Draumyx: THSwordGold_Grimvarn visual " +
@@ -1002,13 +1000,13 @@ namespace ZenveRen
             // control falls through to CreateItem.
             CustomItem variant = useVeydrisSource
                 ? CreateSourcePrefabItem(
-                    outputPrefab, veydrisPrefab, weapon, gem, baseDrop, logger)
+                    outputPrefab, draumyxPrefab, weapon, gem, baseDrop, logger)
                 : useFrostfireSource && frostfirePrefab != null
                     ? CreateSourcePrefabItem(
                         outputPrefab, frostfirePrefab, weapon, gem, baseDrop, logger)
-                    : usePrefixDraumyxSource && blackbloodGreatswordPrefab != null
+                    : useGrimvarnSource && grimvarnPrefab != null
                         ? CreateSourcePrefabItem(
-                            outputPrefab, blackbloodGreatswordPrefab, weapon, gem,
+                            outputPrefab, grimvarnPrefab, weapon, gem,
                             baseDrop, logger)
                         : CreateItem(weapon, gem, outputPrefab, baseDrop, logger);
 
@@ -1561,10 +1559,10 @@ namespace ZenveRen
                 }
                 DraumyxSwordVisual.TintDraumyxSwordGlow(variant);
             }
-            else if (usePrefixDraumyxSource &&
-                     blackbloodGreatswordPrefab != null)
+            else if (useGrimvarnSource &&
+                     grimvarnPrefab != null)
             {
-                if (useBlackbloodGreatswordSource)
+                if (useGrimvarnGreatswordSource)
                 {
                     GameObject greatswordFrostfireSource =
                         PrefabManager.Instance.GetPrefab("THSwordGold_FrostFire");
@@ -1897,7 +1895,7 @@ namespace ZenveRen
                 // Reads the VAknife_gold Grimvarn prefab found earlier. It expects exactly 2 cloud
                 // branches; a null source shows up as a lower count.
                 int groundClouds = DraumyxCharcoalVisual.RebuildDualDaggerGroundCloudsFromGrimvarn(
-                    variant, blackbloodGreatswordPrefab);
+                    variant, grimvarnPrefab);
                 if (groundClouds != 2)
                 {
                     logger.LogWarning(
