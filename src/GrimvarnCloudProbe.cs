@@ -32,7 +32,7 @@ namespace ZenveRen
             ParticleSystem[] systems = GetComponentsInChildren<ParticleSystem>(true);
             ParticleSystemRenderer[] renderers =
                 GetComponentsInChildren<ParticleSystemRenderer>(true);
-            StringBuilder butterflySummary = new StringBuilder();
+            StringBuilder summary = new StringBuilder();
             foreach (ParticleSystem particles in systems)
             {
                 ParticleSystem.MainModule main = particles.main;
@@ -41,7 +41,7 @@ namespace ZenveRen
                 // GetParticles fills the shared buffer and returns only how many were copied,
                 // which is at most the buffer length.
                 int liveParticles = particles.GetParticles(_particleBuffer);
-                butterflySummary
+                summary
                     .Append(particles.name)
                     .Append("[playing=").Append(particles.isPlaying)
                     .Append(",emitting=").Append(particles.isEmitting)
@@ -65,7 +65,7 @@ namespace ZenveRen
             }
             foreach (ParticleSystemRenderer renderer in renderers)
             {
-                butterflySummary
+                summary
                     .Append("renderer[").Append(renderer.enabled)
                     .Append(",mode=").Append(renderer.renderMode)
                     .Append(",bounds=").Append(renderer.bounds)
@@ -84,7 +84,7 @@ namespace ZenveRen
                 ", world=" + transform.position +
                 ", scale=" + transform.lossyScale +
                 ", systems=" + systems.Length +
-                ", " + butterflySummary);
+                ", " + summary);
         }
 
         private void ReportRenderedState()

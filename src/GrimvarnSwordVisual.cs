@@ -477,7 +477,7 @@ internal static class GrimvarnSwordVisual
         int removedFireSystems = 0;
         int removedFireRenderers = 0;
         int unmatched = 0;
-        Dictionary<Transform, int> unmatchedFireSeenByWeaponFrame = new();
+        Dictionary<Transform, int> matchedFireByWeaponFrame = new();
         foreach (Transform fireRoot in targetFire)
         {
             Transform targetGroup, targetWeaponFrame;
@@ -496,8 +496,8 @@ internal static class GrimvarnSwordVisual
             // Counts how many fire roots on this weapon frame have already taken a template. The
             // frame Transform reference is the dictionary key, so held and ground frames keep
             // separate counts.
-            int mountNumber = unmatchedFireSeenByWeaponFrame.TryGetValue(targetWeaponFrame, out int seen) ? seen : 0;
-            unmatchedFireSeenByWeaponFrame[targetWeaponFrame] = mountNumber + 1;
+            int mountNumber = matchedFireByWeaponFrame.TryGetValue(targetWeaponFrame, out int seen) ? seen : 0;
+            matchedFireByWeaponFrame[targetWeaponFrame] = mountNumber + 1;
             // Each fire root on the same weapon frame takes the next Clouds template in turn,
             // wrapping around. With 3 fire roots and 2 templates the picks are 0, 1, 0.
             Transform sourceCloud = availableWeaponClouds[mountNumber % availableWeaponClouds.Count];
@@ -678,7 +678,7 @@ internal static class GrimvarnSwordVisual
         return result;
     }
 
-    private static Transform targetRootOf(Transform item, string rootName) => item == null ? null : item.Find(rootName);
+    private static Transform FindAttachmentRoot(Transform item, string rootName) => item == null ? null : item.Find(rootName);
 
     /// <summary>
     /// Walks up from target until root, so target equal to root gives "". For example, root
@@ -816,8 +816,8 @@ internal static class GrimvarnSwordVisual
         // given the first Clouds template as a fallback.
         int placed = PlaceMatchingClouds(target, bloodLightningItem);
         if (placed > 0) { return placed; }
-        Transform sourceClouds = targetRootOf(bloodLightningItem, rootName);
-        List<Transform> clouds = FindClouds(sourceClouds);
+        Transform sourceRoot = FindAttachmentRoot(bloodLightningItem, rootName);
+        List<Transform> clouds = FindClouds(sourceRoot);
         if (clouds.Count == 0 || fireRoots.Count == 0)
         {
             Debug.LogWarning($"[ZenveRen] Could not map matching BloodLightning Clouds onto '{target.name}' from attachment '{rootName}'.");

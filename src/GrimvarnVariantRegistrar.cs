@@ -134,8 +134,8 @@ internal static class GrimvarnVariantRegistrar
         };
 
         // Returns null when the visual clone has no ItemDrop.
-        CustomItem quality = CreateCustomItem(weapon, outputPrefab, visualPrefab, config, logger);
-        if (quality == null || quality.ItemDrop == null)
+        CustomItem item = CreateCustomItem(weapon, outputPrefab, visualPrefab, config, logger);
+        if (item == null || item.ItemDrop == null)
         {
             logger.LogWarning($"Could not clone source weapon for Grimvarn item {outputPrefab}.");
             return;
@@ -143,36 +143,36 @@ internal static class GrimvarnVariantRegistrar
 
         // Runs after cloning so stats come from the gold base weapon, not the Frostfire visual it
         // may have been cloned from.
-        CopyNordDamage(quality.ItemDrop, baseItemDrop);
+        CopyNordDamage(item.ItemDrop, baseItemDrop);
 
         // Counts the fire branches that received Clouds. Zero means no branch matched, and the
         // item is dropped before registration.
         int clouds;
         if (weapon.UseThunderbloodVisual)
         {
-            clouds = GrimvarnSwordVisual.ReplaceFireOnFrostfireClone(quality, visualPrefab, cloudsPrefab);
+            clouds = GrimvarnSwordVisual.ReplaceFireOnFrostfireClone(item, visualPrefab, cloudsPrefab);
         }
         else if (weapon.Prefab == "SwordGold")
         {
-            clouds = GrimvarnSwordVisual.ReplaceSwordFrostfireFireWithWhiteClouds(quality, visualPrefab, cloudsPrefab);
+            clouds = GrimvarnSwordVisual.ReplaceSwordFrostfireFireWithWhiteClouds(item, visualPrefab, cloudsPrefab);
         }
         else if (weapon.Prefab == "THSwordGold")
         {
-            clouds = GrimvarnSwordVisual.CopyGreatswordFrostfireWithWhiteClouds(quality, visualPrefab, cloudsPrefab);
+            clouds = GrimvarnSwordVisual.CopyGreatswordFrostfireWithWhiteClouds(item, visualPrefab, cloudsPrefab);
         }
         else if (weapon.Prefab == "FistGold")
         {
-            clouds = GrimvarnSwordVisual.CopyKnucklechainsFrostfireWithTunedClouds(quality, visualPrefab, cloudsPrefab);
+            clouds = GrimvarnSwordVisual.CopyKnucklechainsFrostfireWithTunedClouds(item, visualPrefab, cloudsPrefab);
         }
         else if (weapon.Prefab == "SwordGoldDual")
         {
-            clouds = GrimvarnSwordVisual.RebuildDualSwordsFrostfireWithWhiteClouds(quality, visualPrefab, cloudsPrefab);
+            clouds = GrimvarnSwordVisual.RebuildDualSwordsFrostfireWithWhiteClouds(item, visualPrefab, cloudsPrefab);
         }
         else
         {
             clouds = weapon.UseCompleteVisualPrefabClone
-                ? GrimvarnSwordVisual.ReplaceFireOnFrostfireClone(quality, visualPrefab, cloudsPrefab)
-                : GrimvarnSwordVisual.CopyFrostfireWithWhiteClouds(quality, visualPrefab, cloudsPrefab);
+                ? GrimvarnSwordVisual.ReplaceFireOnFrostfireClone(item, visualPrefab, cloudsPrefab)
+                : GrimvarnSwordVisual.CopyFrostfireWithWhiteClouds(item, visualPrefab, cloudsPrefab);
         }
 
         if (clouds == 0)
@@ -182,8 +182,8 @@ internal static class GrimvarnVariantRegistrar
         }
 
         // Runs before AddItem so the upgrade requirement is in place when the item is registered.
-        RecipeCatalog.MarkStationUpgradeRequirement(quality);
-        if (!ItemManager.Instance.AddItem(quality))
+        RecipeCatalog.MarkStationUpgradeRequirement(item);
+        if (!ItemManager.Instance.AddItem(item))
         {
             logger.LogWarning($"Could not register Grimvarn recipe item {outputPrefab}.");
             return;
