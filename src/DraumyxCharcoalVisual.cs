@@ -294,7 +294,7 @@ internal static class DraumyxCharcoalVisual
                 output.Apply(true, false);
 
                 var material = new Material(source) { name = (tintBaseCharcoal ? "Draumyx_Charcoal_" : "Draumyx_Blackened_") + source.name };
-                material.SetTexture("_MainTex", (Texture)output);
+                material.SetTexture("_MainTex", output);
                 if (created == null) created = (Material[])materials.Clone();
                 created[slot] = material;
                 tinted++;

@@ -542,8 +542,8 @@ namespace ZenveRen
             if (source.g > source.r * 1.12f && source.g > source.b * 1.08f)
             {
                 float greenMask = Mathf.Clamp(Mathf.Max(source.r, source.g, source.b), 0.35f, 1f);
-                Color weakTintGreen = new Color(0.61f, 0.48f, 0.78f, source.a);
-                return new Color(weakTintGreen.r * greenMask, weakTintGreen.g * greenMask, weakTintGreen.b * greenMask, source.a);
+                Color lavender = new Color(0.61f, 0.48f, 0.78f, source.a);
+                return new Color(lavender.r * greenMask, lavender.g * greenMask, lavender.b * greenMask, source.a);
             }
 
             // Every other colour becomes a dim neutral at 35% of its brightest channel. For
@@ -600,8 +600,7 @@ namespace ZenveRen
 
         private static Color LavenderTint(Color source)
         {
-            Color target = new Color(0.56f, 0.43f, 0.72f, source.a);
-            return new Color(target.r, target.g, target.b, source.a);
+            return new Color(0.56f, 0.43f, 0.72f, source.a);
         }
 
         internal static bool IsFactionOverridden(Character character)

@@ -33,7 +33,7 @@ public sealed class Plugin : BaseUnityPlugin
         // register for a world.
         ItemManager.OnItemsRegisteredFejd += ApplyRegisteredProcEffects;
         ItemManager.OnItemsRegistered += ApplyRegisteredProcEffects;
-        Logger.LogInfo("ZenveRen 1.0.0 loaded.");
+        Logger.LogInfo($"{PluginName} {PluginVersion} loaded.");
     }
 
     /// <summary>

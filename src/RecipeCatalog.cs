@@ -156,10 +156,10 @@ namespace ZenveRen
             baseName = prefabName.Substring(0, prefabName.Length - suffixes[matchIndex].Length);
             switch (matchIndex)
             {
-                case 0: damageType = GemDamageType.Fire; section = "01 - Fire Weapons (Solryth) - Damage"; break;
-                case 1: damageType = GemDamageType.Frost; section = "02 - Frost Weapons (Grimvarn) - Damage"; break;
-                case 2: damageType = GemDamageType.Poison; section = "03 - Shadow Weapons (Draumyx) - Damage"; break;
-                case 3: damageType = GemDamageType.Spirit; section = "04 - Siphon Weapons (Veydris) - Damage"; break;
+                case 0: damageType = GemDamageType.Fire; section = WeaponDamageConfig.SolrythSection; break;
+                case 1: damageType = GemDamageType.Frost; section = WeaponDamageConfig.GrimvarnSection; break;
+                case 2: damageType = GemDamageType.Poison; section = WeaponDamageConfig.DraumyxSection; break;
+                case 3: damageType = GemDamageType.Spirit; section = WeaponDamageConfig.VeydrisSection; break;
                 default: return false;
             }
             // Default bonus used when the config entry is first bound; the configured value

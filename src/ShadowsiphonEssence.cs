@@ -152,7 +152,7 @@ namespace ZenveRen
             // Every step below works on the attach/default hierarchy; without it the item keeps
             // the look it was cloned from.
             var attach = item.ItemDrop.transform.Find("attach");
-            var targetDefault = attach == null ? null : attach.Find("default") as Transform;
+            var targetDefault = attach == null ? null : attach.Find("default");
             if (attach == null || targetDefault == null)
             {
                 logger.LogWarning("Shadowsiphon Essence retained its source visuals: attach/default was unavailable.");
@@ -187,7 +187,7 @@ namespace ZenveRen
         private static Transform CopyFrostfireBranchTemplate(GameObject frostfireOrb, Transform targetDefault, ManualLogSource logger)
         {
             var sourceAttach = frostfireOrb == null ? null : frostfireOrb.transform.Find("attach");
-            var sourceBranch = sourceAttach == null ? null : sourceAttach.Find("default/Burny vfx") as Transform;
+            var sourceBranch = sourceAttach == null ? null : sourceAttach.Find("default/Burny vfx");
             if (sourceBranch == null || targetDefault == null)
             {
                 logger.LogWarning("Shadowsiphon Essence could not find Frostfire's Burny vfx template.");
