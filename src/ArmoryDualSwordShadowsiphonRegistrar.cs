@@ -62,8 +62,8 @@ internal static class ArmoryDualSwordShadowsiphonRegistrar
         GameObject primalSwordPrefab = PrefabManager.Instance?.GetPrefab(PrimalSwordPrefabName);
         // OrbShadowSiphon is not passed to Register. It is awaited only because the recipe lists
         // it as an ingredient.
-        GameObject primalEffect = PrefabManager.Instance?.GetPrefab("OrbShadowSiphon");
-        if (basePrefab == null || draumyxPrefab == null || frostfirePrefab == null || primalSwordPrefab == null || primalEffect == null)
+        GameObject shadowsiphonEssence = PrefabManager.Instance?.GetPrefab("OrbShadowSiphon");
+        if (basePrefab == null || draumyxPrefab == null || frostfirePrefab == null || primalSwordPrefab == null || shadowsiphonEssence == null)
         {
             if (Time.unscaledTime - _requestedAt >= RetryTimeoutSeconds)
             {

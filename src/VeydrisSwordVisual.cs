@@ -933,9 +933,9 @@ namespace ZenveRen
 
             Transform sourceAttach = primalDualAxePrefab.transform.Find("attach");
             Transform sourceSkin = primalDualAxePrefab.transform.Find("attach_skin");
-            Transform sourceRight = sourceAttach == null ? null : sourceAttach.Find("Spores");
-            Transform sourceLeft = sourceSkin == null ? null : sourceSkin.Find("berzerkr/Spores");
-            if (sourceAttach == null || sourceSkin == null || sourceRight == null || sourceLeft == null)
+            Transform sourceGroundSpores = sourceAttach == null ? null : sourceAttach.Find("Spores");
+            Transform sourceHeldSpores = sourceSkin == null ? null : sourceSkin.Find("berzerkr/Spores");
+            if (sourceAttach == null || sourceSkin == null || sourceGroundSpores == null || sourceHeldSpores == null)
             {
                 Debug.LogWarning("[ZenveRen] Veydris Dual Axes could not find AxeBerzerkrNature attach/Spores and attach_skin/berzerkr/Spores.");
                 return 0;
@@ -974,24 +974,24 @@ namespace ZenveRen
 
                 // The first two paths are the attach frames and the last two are attach_skin,
                 // matching the path order above.
-                Transform source = i < 2 ? sourceRight : sourceLeft;
-                GameObject copy = new GameObject("VeydrisPrimalSporesAnchor");
-                Transform anchor = copy.transform;
+                Transform source = i < 2 ? sourceGroundSpores : sourceHeldSpores;
+                GameObject anchorObject = new GameObject("VeydrisPrimalSporesAnchor");
+                Transform anchor = anchorObject.transform;
                 anchor.SetParent(effect, false);
-                GameObject glow = UnityEngine.Object.Instantiate(source.gameObject, anchor, false);
-                glow.name = source.name;
-                glow.transform.localPosition = source.localPosition;
-                glow.transform.localRotation = source.localRotation;
-                glow.transform.localScale = source.localScale;
-                glow.SetActive(true);
+                GameObject spores = UnityEngine.Object.Instantiate(source.gameObject, anchor, false);
+                spores.name = source.name;
+                spores.transform.localPosition = source.localPosition;
+                spores.transform.localRotation = source.localRotation;
+                spores.transform.localScale = source.localScale;
+                spores.SetActive(true);
 
                 // Only the held (attach_skin) copies have their particle shapes rebound to the axe meshes.
                 int remappedMeshShapes = i >= 2
-                    ? DraumyxSwordVisual.RemapSwirlParticleShapes(glow, item.ItemDrop.transform, primalDualAxePrefab.transform, effect)
+                    ? DraumyxSwordVisual.RemapSwirlParticleShapes(spores, item.ItemDrop.transform, primalDualAxePrefab.transform, effect)
                     : 0;
-                ApplyVeydrisSporeMaterials(glow);
-                TintSporeCustomData(glow, ArmoryNatureSporeColor);
-                foreach (ParticleSystem system in glow.GetComponentsInChildren<ParticleSystem>(true))
+                ApplyVeydrisSporeMaterials(spores);
+                TintSporeCustomData(spores, ArmoryNatureSporeColor);
+                foreach (ParticleSystem system in spores.GetComponentsInChildren<ParticleSystem>(true))
                 {
                     ParticleSystem.MainModule main = system.main;
                     main.startColor = ArmoryNatureSporeColor;
