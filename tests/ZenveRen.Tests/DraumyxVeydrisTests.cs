@@ -84,7 +84,7 @@ namespace ZenveRen.Tests
             var greyPurple = new Color32(59, 35, 78, 255);
             Assert.Equal(1, DraumyxSwordVisual.RecolorVeydrisMaskedAccents(item, nord, frostfire, "nordaxe_d", "nordaxe_frostflame_d", "Axe"));
             Assert.Equal(new[] { Gold, Gold, Gold, Gold, Gold, Gold, greyPurple, GoldPurple }, AlbedoOf(item.ItemPrefab).GetPixels32());
-            // The hit-effect flag asks for a warm Nord texel; a mask start of 0 takes in column 1.
+            // The warm Nord flag asks for a warm Nord texel; a mask start of 0 takes in column 1.
             Assert.Equal(1, DraumyxSwordVisual.RecolorVeydrisMaskedAccents(warmOnly, nord, frostfire, "nordaxe_d", "nordaxe_frostflame_d", "Axe",
                 requireWarmNordAccent: true, accentStartFraction: 0f));
             Assert.Equal(new[] { Gold, GoldPurple, Gold, Gold, Gold, Gold, grey, GoldPurple }, AlbedoOf(warmOnly.ItemPrefab).GetPixels32());
